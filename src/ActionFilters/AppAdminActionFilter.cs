@@ -22,7 +22,7 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
         /// <param name="filterContext">filterContext</param>
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            var userId = Convert.ToInt32(((ServerPrincipal)(filterContext).HttpContext.User).UserId);
+            var userId = ((ServerPrincipal)(filterContext).HttpContext.User).UserId;
             var clientId = new Guid();
             int applicationId = 0;
             if (((filterContext).RouteData.Values["clientId"]) == null)

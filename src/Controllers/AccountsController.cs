@@ -388,7 +388,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         string resetPasswordCode = forgotPasswordResponse.Value.ToString();
                         string htmlFilePath = GlobalAppSettings.GetEmailTemplatesPath(EmailTemplatePath.ForgotPasswordTemplate);
 
-                        EmailTemplateModel emailTemplateModel = new EmailTemplateModel(TenantType.IdP);
+                        EmailTemplateModel emailTemplateModel = new EmailTemplateModel(TenantType.IdentityProvider);
                         emailTemplateModel.BaseUrl = new Uri(Request.Url.AbsoluteUri).GetLeftPart(UriPartial.Authority).TrimEnd('/');
                         emailTemplateModel.IdPUrl = CloudAppConfig.IdPUrl;
                         emailTemplateModel.OrganizationName = GlobalAppSettings.SystemSettings.OrganizationName;
@@ -522,7 +522,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     case "validuser":
 
                         var user = _userManagement.FindUserByEmail(email);
-                        _accountModel.SetLoginCookies(user, (remember != null ? remember.ToLower().Trim() == "true" : false), DirectoryType.BoldID, ipAddress, Request.Url.GetLeftPart(UriPartial.Authority));
+                        _accountModel.SetLoginCookies(user, (remember != null ? remember.ToLower().Trim() == "true" : false), DirectoryType.Local, ipAddress, Request.Url.GetLeftPart(UriPartial.Authority));
                         _accountModel.SetLanguageCookie(user);
                         if (string.IsNullOrWhiteSpace(returnUrl) || returnUrl == Url.Content("~/"))
                         {
@@ -745,7 +745,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     string resetPasswordCode = forgotPasswordResponse.Value.ToString();
                     var htmlFilePath = GlobalAppSettings.GetEmailTemplatesPath(EmailTemplatePath.ResendForgotPasswordTemplate);
 
-                    EmailTemplateModel emailTemplateModel = new EmailTemplateModel(TenantType.IdP);
+                    EmailTemplateModel emailTemplateModel = new EmailTemplateModel(TenantType.IdentityProvider);
                     emailTemplateModel.BaseUrl = new Uri(Request.Url.AbsoluteUri).GetLeftPart(System.UriPartial.Authority).TrimEnd('/');
                     emailTemplateModel.IdPUrl = CloudAppConfig.IdPUrl;
                     emailTemplateModel.OrganizationName = GlobalAppSettings.SystemSettings.OrganizationName;

@@ -33,7 +33,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         private GlobalAppSettings _globalAppSettings;
 
         // Controller level obj initializ
-        private readonly TokenCryptography _tokenCryptography = new TokenCryptography(CryptoService.Keys.TokenCryptoServiceKeys.KeyBytes, CryptoService.Keys.TokenCryptoServiceKeys.InitVectorBytes);
+        private readonly TokenCryptography _tokenCryptography = new TokenCryptography(Syncfusion.Server.Base.DataClasses.CryptoService.Keys.TokenCryptoServiceKeys.KeyBytes, Syncfusion.Server.Base.DataClasses.CryptoService.Keys.TokenCryptoServiceKeys.InitVectorBytes);
         private readonly AccountModel _accountModel = new AccountModel();
         private readonly UserManagement _userManagement = new UserManagement();
 
@@ -206,7 +206,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                         if (externalLoginType.Equals("oauth"))
                         {
-                            return RedirectToAction("OAuthLogin", "Accounts", new { clientId = clientId.ToString() });
+                            return RedirectToAction("OAuthLogin", "Accounts", new { tenantId = clientId.ToString() });
                         }
 
                         if (externalLoginType.Equals("openid"))

@@ -93,7 +93,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             try
             {
                 var redirectUrl = new Uri(HttpContext.Request["redirect_uri"] ?? HttpContext.Request.UrlReferrer.ToString());
-                return RedirectToAction("Logout", "Authorization", new { redirectUri = redirectUrl });
+                return RedirectToAction("Logout", "Authorization", new { returnUrl = redirectUrl });
             }
             catch (Exception ex)
             {

@@ -53,7 +53,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 if (string.IsNullOrWhiteSpace(user.Picture))
                     return GetDefaultAvatar();
 
-                if (Syncfusion.Server.Base.GlobalAppSettings.SystemSettings.StorageType == EnumStorageType.CLOUD)
+                if (Syncfusion.Server.Base.GlobalAppSettings.SystemSettings.StorageType == StorageType.AzureBlob)
                 {
                     AzureBlobStorage azureblob = new(Syncfusion.Server.Base.GlobalAppSettings.AzureBlob.ConnectionString, Syncfusion.Server.Base.GlobalAppSettings.AzureBlob.AzureBlobStorageContainerName);
                     string fileload = $"{GlobalAppSettings.GetStorageMode()}\\Content\\images\\profilepictures\\{user.UserId}\\{imgSize}\\{user.Picture}";
@@ -64,7 +64,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     avatarImageUrl = GlobalAppSettings.GetProfilePicturesPath() + user.UserId + "\\" + imgSize + "\\" + user.Picture;
                 }
 
-                if (Syncfusion.Server.Base.GlobalAppSettings.SystemSettings.StorageType == EnumStorageType.CLOUD)
+                if (Syncfusion.Server.Base.GlobalAppSettings.SystemSettings.StorageType == StorageType.AzureBlob)
                 {
                     return File(content, "image/png");
                 }

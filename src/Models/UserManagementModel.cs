@@ -23,8 +23,8 @@ namespace Syncfusion.Server.IdentityProvider.Models
         /// Tenant token cryptography object to hold token encrypt and decrypt key;
         /// </summary>
         private readonly TokenCryptography _tokenCryptography = new TokenCryptography(
-            CryptoService.Keys.TokenCryptoServiceKeys.KeyBytes,
-            CryptoService.Keys.TokenCryptoServiceKeys.InitVectorBytes);
+            TokenCryptoServiceKeys.KeyBytes,
+            TokenCryptoServiceKeys.InitVectorBytes);
 
         /// <summary>
         ///     User Management model object to get and save data
