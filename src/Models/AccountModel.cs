@@ -220,7 +220,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
                 {
                     Success = status,
                     Message = message,
-                    StatusText = result.ToString()
+                    StatusText = result.ToStatusText()
                 };
                 if (returnValue != null)
                 { LogExtension.LogInfo(string.Empty, "Api data is not null from api.", MethodBase.GetCurrentMethod(), ""); }
@@ -237,7 +237,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
                 // raw API message.
                 if ((int)apiEx.ErrorCode == 1002)
                 {
-                    apiData = new ApiData { Message = "Invalid email address.", StatusText = LogOnResponse.InvalidEmail.ToString(), Success = false };
+                    apiData = new ApiData { Message = "Invalid email address.", StatusText = LogOnResponse.InvalidEmail.ToStatusText(), Success = false };
                 }
                 else
                 {

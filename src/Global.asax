@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="Syncfusion.Server.IdentityProvider.MvcApplication" Language="C#" %>

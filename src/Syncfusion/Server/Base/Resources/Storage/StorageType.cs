@@ -1,0 +1,8 @@
+namespace Syncfusion.Server.Base.Resources.Storage
+{
+    public enum StorageType
+    {
+        File,
+        AzureBlob
+    }
+}
