@@ -34,10 +34,6 @@ namespace Syncfusion.Server.IdentityProvider
             {
                 try
                 {
-                    if (GlobalAppSettings.SystemSettings == null)
-                    {
-                        GlobalAppSettings.InitializeTenantSystemSettings();
-                    }
                     var user = new UserManagement().FindUserByEmail(identity.Name);
                     if (user != null)
                     {

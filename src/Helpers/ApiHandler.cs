@@ -20,7 +20,7 @@ namespace Syncfusion.Server.IdentityProvider.Helpers
                 using (var client = new WebClient { Encoding = Encoding.UTF8 })
                 {
                     client.Headers[HttpRequestHeader.ContentType] = "application/json";
-                    return client.UploadString(CloudAppConfig.TenantManagementUrl.TrimEnd('/') + url, "POST", JsonConvert.SerializeObject(data));
+                    return client.UploadString(GlobalAppSettings.SystemSettings.BaseUrl + CloudAppConfig.TenantManagementUrl.TrimEnd('/') + url, "POST", JsonConvert.SerializeObject(data));
                 }
             }
             catch (Exception ex)

@@ -167,7 +167,11 @@ namespace i18n
                 _closed = true;
                 var text = Nugget.Replace(_encoding.GetString(ToArray()), Translate);
                 var bytes = _encoding.GetBytes(text);
-                _inner.Write(bytes, 0, bytes.Length);
+                if (bytes.Length > 0)
+                {
+                    // Mono's response stream refuses an empty write.
+                    _inner.Write(bytes, 0, bytes.Length);
+                }
                 _inner.Flush();
             }
             base.Close();

@@ -1,0 +1,235 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Syncfusion.Server.Base;
+using Syncfusion.Server.Base.DataClasses;
+using Syncfusion.Server.Base.Encryption;
+using Xunit;
+
+namespace IdentityProvider.Tests
+{
+    /// <summary>
+    /// Starts the real site as the README does (start.sh) on a copy of src/ with a fresh App_Data, and an SMTP sink.
+    /// </summary>
+    public sealed class SiteFixture : IDisposable
+    {
+        private readonly Process process;
+
+        public SiteFixture()
+        {
+            Port = FreePort();
+            SiteDir = Path.Combine(Path.GetTempPath(), "idp-site-" + Guid.NewGuid().ToString("n"));
+            var src = Path.Combine(Paths.Root, "src");
+            Directory.CreateDirectory(Path.Combine(SiteDir, "App_Data"));
+            foreach (var name in new[] { "Views", "content" })
+            {
+                Copy(Path.Combine(src, name), Path.Combine(SiteDir, name));
+            }
+
+            foreach (var name in new[] { "schema.sql", "create-config.sh" })
+            {
+                File.Copy(Path.Combine(src, "App_Data", name), Path.Combine(SiteDir, "App_Data", name));
+            }
+
+            Copy(Path.Combine(src, "App_Data", "EmailTemplates"), Path.Combine(SiteDir, "App_Data", "EmailTemplates"));
+            File.Copy(Path.Combine(src, "Global.asax"), Path.Combine(SiteDir, "Global.asax"));
+            File.WriteAllText(Path.Combine(SiteDir, "Web.config"), File.ReadAllText(Path.Combine(src, "Web.config")).Replace("127.0.0.1:5080", "127.0.0.1:" + Port));
+            Symlink(Path.Combine(src, "bin"), Path.Combine(SiteDir, "bin"));
+            Mail = new SmtpSink();
+            var start = new ProcessStartInfo("bash", Path.Combine(Paths.Root, "start.sh") + " " + Port) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.EnvironmentVariables["SITE_DIR"] = SiteDir;
+            start.EnvironmentVariables["SKIP_BUILD"] = "1";
+            process = Process.Start(start);
+            process.BeginErrorReadLine();
+            string line;
+            while ((line = process.StandardOutput.ReadLine()) != null && !line.StartsWith("Site ready"))
+            {
+            }
+
+            Assert.NotNull(line);
+            process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+            var connection = Regex.Match(File.ReadAllText(ConfigFile), "<ConnectionString>(.*)</ConnectionString>").Groups[1].Value;
+            Db = new SqliteDataProvider(connection);
+            SetSetting("MailHost", "127.0.0.1");
+            SetSetting("MailPort", Mail.Port.ToString());
+            SetSetting("MailSenderAddress", "idp@example.test");
+        }
+
+        public int Port { get; }
+
+        public string SiteDir { get; }
+
+        public string BaseUrl => "http://127.0.0.1:" + Port;
+
+        public string ConfigFile => Path.Combine(SiteDir, "App_Data", "Configuration.xml");
+
+        public SqliteDataProvider Db { get; }
+
+        public SmtpSink Mail { get; }
+
+        /// <summary>A browser-like client: its own cookies, no automatic redirects.</summary>
+        public HttpClient Client() => new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer(), AllowAutoRedirect = false }) { BaseAddress = new Uri(BaseUrl) };
+
+        public User AddUser(string email, string password, bool isActive = true, bool isAdmin = false)
+        {
+            var user = new User { Email = email, FirstName = "Test", LastName = "User", DisplayName = "Test User", Password = PasswordHash.HashPassword(password), IsActive = isActive, IsActivated = true, DirectoryTypeId = DirectoryType.Local };
+            Assert.True(new UserManagement(new SqliteQueryBuilder(), Db).AddUser(user, out _, out var error), error);
+            if (isAdmin)
+            {
+                Db.ExecuteNonQuery(new SqlQuery("UPDATE IdP_User SET IsAdmin = 1 WHERE Id = @p0", user.UserId));
+            }
+
+            return user;
+        }
+
+        public void SetSetting(string key, string value)
+        {
+            Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT OR REPLACE INTO IdP_SystemSettings (Key, Value, ModifiedDate) VALUES (@p0, @p1, @p2)", key, value, DateTime.UtcNow)).Status);
+        }
+
+        public void Dispose()
+        {
+            Process.Start("kill", "-TERM " + process.Id).WaitForExit();
+            process.WaitForExit(20000);
+            Mail.Dispose();
+            Directory.Delete(SiteDir, true);
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port < 60000 ? port : FreePort();
+        }
+
+        private static void Copy(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (var file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(to, file.Substring(from.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
+        private static void Symlink(string target, string link) => Process.Start("ln", $"-s \"{target}\" \"{link}\"").WaitForExit();
+    }
+
+    /// <summary>Receives the site's mails on 127.0.0.1 and keeps each message's text.</summary>
+    public sealed class SmtpSink : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+
+        public SmtpSink()
+        {
+            listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+        }
+
+        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        public List<string> Messages { get; } = new List<string>();
+
+        /// <summary>The first mail to that address whose text contains the given text, waiting a little for it.</summary>
+        public string WaitFor(string to, string contains = "")
+        {
+            for (var i = 0; i < 100; i++)
+            {
+                lock (Messages)
+                {
+                    var found = Messages.Find(m => m.Contains(to) && m.Contains(contains));
+                    if (found != null)
+                    {
+                        return found;
+                    }
+                }
+
+                Thread.Sleep(100);
+            }
+
+            return null;
+        }
+
+        public void Dispose() => listener.Stop();
+
+        // Headers as sent, a base64 body decoded.
+        private static string Decode(string message)
+        {
+            var split = message.IndexOf("\r\n\r\n", StringComparison.Ordinal);
+            if (split < 0 || !message.Substring(0, split).Contains("Content-Transfer-Encoding: base64"))
+            {
+                return message;
+            }
+
+            return message.Substring(0, split) + "\r\n\r\n" + Encoding.UTF8.GetString(Convert.FromBase64String(message.Substring(split).Trim()));
+        }
+
+        private void Serve()
+        {
+            try
+            {
+                while (true)
+                {
+                    using (var client = listener.AcceptTcpClient())
+                    using (var stream = client.GetStream())
+                    using (var reader = new StreamReader(stream, Encoding.ASCII))
+                    using (var writer = new StreamWriter(stream, Encoding.ASCII) { AutoFlush = true, NewLine = "\r\n" })
+                    {
+                        writer.WriteLine("220 sink");
+                        var message = new StringBuilder();
+                        string line;
+                        while ((line = reader.ReadLine()) != null)
+                        {
+                            var command = line.ToUpperInvariant();
+                            if (command.StartsWith("DATA"))
+                            {
+                                writer.WriteLine("354 go");
+                                while ((line = reader.ReadLine()) != null && line != ".")
+                                {
+                                    message.AppendLine(line);
+                                }
+
+                                lock (Messages)
+                                {
+                                    Messages.Add(Decode(message.ToString()));
+                                }
+
+                                writer.WriteLine("250 ok");
+                            }
+                            else if (command.StartsWith("QUIT"))
+                            {
+                                writer.WriteLine("221 bye");
+                                break;
+                            }
+                            else
+                            {
+                                writer.WriteLine(command.StartsWith("EHLO") ? "250 sink" : "250 ok");
+                            }
+                        }
+                    }
+                }
+            }
+            catch (SocketException)
+            {
+            }
+            catch (ObjectDisposedException)
+            {
+            }
+        }
+    }
+
+    [CollectionDefinition("site")]
+    public class SiteCollection : ICollectionFixture<SiteFixture>
+    {
+    }
+}

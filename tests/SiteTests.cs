@@ -1,0 +1,94 @@
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace IdentityProvider.Tests
+{
+    /// <summary>J1 start and setup redirect, J2 database unreachable, J3 login page, J20 error pages.</summary>
+    [Collection("site")]
+    public class SiteTests
+    {
+        private readonly SiteFixture site;
+
+        public SiteTests(SiteFixture site)
+        {
+            this.site = site;
+        }
+
+        [Fact]
+        public async Task WithoutConfigurationEveryRequestGoesToSetup()
+        {
+            var moved = site.ConfigFile + ".moved";
+            File.Move(site.ConfigFile, moved);
+            try
+            {
+                var response = await site.Client().GetAsync("/login");
+                Assert.Equal(HttpStatusCode.Found, response.StatusCode);
+                Assert.Equal("/manage/startup", response.Headers.Location.ToString());
+            }
+            finally
+            {
+                File.Move(moved, site.ConfigFile);
+            }
+
+            var startup = await site.Client().GetAsync("/startup");
+            Assert.Equal(site.BaseUrl + "/manage/homepage", startup.Headers.Location.ToString());
+        }
+
+        [Fact]
+        public async Task UnusableDatabaseShowsConnectionError()
+        {
+            var db = Path.Combine(site.SiteDir, "App_Data", "IdP.db");
+            File.Move(db, db + ".moved");
+            Directory.CreateDirectory(db);
+            try
+            {
+                Assert.Contains("Unable to connect to the database", await site.Client().GetStringAsync("/login"));
+            }
+            finally
+            {
+                Directory.Delete(db);
+                File.Move(db + ".moved", db);
+            }
+
+            Assert.Contains("name=\"password\"", await site.Client().GetStringAsync("/login"));
+        }
+
+        [Fact]
+        public async Task LoginPageShowsTheFormAndSignedInUsersAreSentOn()
+        {
+            var client = site.Client();
+            var page = await client.GetStringAsync("/login");
+            Assert.Contains("name=\"email\"", page);
+            Assert.Contains("Azure ADFS", page);
+            site.AddUser("j3@example.test", "Secret#123");
+            await client.PostAsync("/login", new FormUrlEncodedContent(new[] { Pair("email", "j3@example.test"), Pair("password", "Secret#123") }));
+            var again = await client.GetAsync("/login?ReturnUrl=%2fuser%2fprofile");
+            Assert.Equal(HttpStatusCode.Redirect, again.StatusCode);
+            Assert.Equal("/user/profile", again.Headers.Location.ToString());
+        }
+
+        [Theory]
+        [InlineData("/error/httperror404", "Page not found")]
+        [InlineData("/error/httperror500", "Internal server error")]
+        [InlineData("/error/validateantiforgerytoken", "Access denied")]
+        [InlineData("/error/licenseexpired", "license has expired")]
+        [InlineData("/error/connectionerror", "Unable to connect")]
+        [InlineData("/error/browserunsupported", "Browser not supported")]
+        public async Task ErrorPagesRender(string url, string text)
+        {
+            Assert.Contains(text, await site.Client().GetStringAsync(url));
+        }
+
+        [Fact]
+        public async Task PostWithoutAntiForgeryTokenIsDenied()
+        {
+            var response = await site.Client().PostAsync("/accounts/externallogin", new FormUrlEncodedContent(new[] { Pair("provider", "Azure ADFS") }));
+            Assert.Contains("Access denied", await response.Content.ReadAsStringAsync());
+        }
+
+        internal static System.Collections.Generic.KeyValuePair<string, string> Pair(string key, string value) => new System.Collections.Generic.KeyValuePair<string, string>(key, value);
+    }
+}
