@@ -89,6 +89,34 @@ namespace IdentityProvider.Tests
             return user;
         }
 
+        /// <summary>A tenant (client site) at the given address with its own database; the users get access to it. Returns the client id.</summary>
+        public Guid AddTenant(string dns, string clientSecret, Guid? owner = null, params Guid[] members)
+        {
+            Guid tenantId = Guid.NewGuid(), clientId = Guid.NewGuid();
+            var tenantDb = "Data Source=" + Path.Combine(SiteDir, "App_Data", "tenant-" + clientId.ToString("n") + ".db");
+            Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_Tenant (Id, TenantIdentifier, Subdomain, DNS) VALUES (@p0, '', @p1, @p2)", tenantId, new Uri(dns).Host, dns)).Status);
+            Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_TenantInfo (Id, TenantId, UserId, ClientSecret, ConnectionString, TenantStatus, CreatedDate) VALUES (@p0, @p1, @p2, @p3, @p4, 1, @p5)", clientId, tenantId, owner, clientSecret, tenantDb, DateTime.UtcNow)).Status);
+            foreach (var member in members)
+            {
+                Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_TenantUser (Id, UserId, TenantInfoId, IsActive) VALUES (@p0, @p1, @p2, 1)", Guid.NewGuid(), member, clientId)).Status);
+            }
+
+            return clientId;
+        }
+
+        public System.Data.DataTable Query(string sql, params object[] values)
+        {
+            var result = Db.ExecuteReaderQuery(new SqlQuery(sql, values));
+            Assert.True(result.Status, result.Exception?.ToString());
+            return result.DataTable;
+        }
+
+        /// <summary>Signs the client in through the login form; returns the response (a redirect when it worked).</summary>
+        public System.Threading.Tasks.Task<HttpResponseMessage> SignIn(HttpClient client, string email, string password, string url = "/login")
+        {
+            return client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { { "email", email }, { "password", password }, { "remember", "false" } }));
+        }
+
         public void SetSetting(string key, string value)
         {
             Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT OR REPLACE INTO IdP_SystemSettings (Key, Value, ModifiedDate) VALUES (@p0, @p1, @p2)", key, value, DateTime.UtcNow)).Status);
