@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Builds and starts the site: fastcgi-mono-server4 behind nginx on 127.0.0.1.
 # Usage: ./start.sh [port]   (or PORT=...; default 5080). The FastCGI server listens on port+1000.
-# Environment: SITE_DIR (site root, default src/ beside this script), SKIP_BUILD=1 to use the existing build.
+# Environment: SITE_DIR (site root, default src/ beside this script), SKIP_BUILD=1 to use the existing build,
+# STANDIN_PORT (port of the stand-in server, stubs/StandIn, that serves /manage/).
 set -euo pipefail
 
 ROOT="$(cd "$(dirname "$0")" && pwd)"
@@ -23,6 +24,9 @@ fi
 # -------------------------------------------------------------------------------------------------
 
 RUN_DIR="$(mktemp -d "${TMPDIR:-/tmp}/idp-run.XXXXXX")"
+# The tenant management site (Web.config TenantManagementUrl "/manage"): the stand-in server when STANDIN_PORT is set.
+MANAGE=""
+[ -n "${STANDIN_PORT:-}" ] && MANAGE="location /manage/ { proxy_pass http://127.0.0.1:$STANDIN_PORT/; }"
 cat > "$RUN_DIR/nginx.conf" <<EOF
 daemon off;
 worker_processes 1;
@@ -39,6 +43,7 @@ http {
     client_max_body_size 50m;
     server {
         listen 127.0.0.1:$PORT;
+        $MANAGE
         location / {
             root $SITE_DIR;
             fastcgi_pass 127.0.0.1:$FCGI_PORT;

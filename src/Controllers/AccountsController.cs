@@ -1318,7 +1318,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             }
             else
             {
-                return RedirectToAction(Url.Action("Login", "Accounts") + "?ReturnUrl=embed?ServerUrl=" + Request.QueryString["ServerUrl"]);
+                return Redirect(Url.Action("Login", "Accounts") + "?ReturnUrl=embed?ServerUrl=" + Request.QueryString["ServerUrl"]);
             }
         }
 

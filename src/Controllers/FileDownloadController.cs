@@ -26,7 +26,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             string path = GlobalAppSettings.SystemSettings.StorageType == StorageType.AzureBlob ? HttpContext.Request.Url.AbsolutePath : HttpContext.Request.Url.AbsolutePath.TrimStart(contentUrl.ToCharArray()).Replace("/", "\\");
             string contentType = "image/png";
 
-            string extension = HttpContext.Request.CurrentExecutionFilePathExtension;
+            string extension = Path.GetExtension(HttpContext.Request.CurrentExecutionFilePath);
             LogExtension.LogInfo(string.Empty, "File path extension" + extension, MethodBase.GetCurrentMethod(), "");
             if (extension.ToLower() == ".csv") contentType = "text/csv";
             else if (extension.ToLower() == ".svg") contentType = "image/svg+xml";

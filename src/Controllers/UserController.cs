@@ -440,6 +440,16 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             return GlobalAppSettings.IsUserRequestedToCloseAccount((HttpContext.User as ServerPrincipal).UserId) ? View() : (ActionResult)RedirectToAction("ProfilePage");
         }
+
+        public ActionResult DeleteUserData()
+        {
+            Guid userId = (HttpContext.User as ServerPrincipal).UserId;
+            if (_userDetails.UpdateUserProfileDetails(new List<UpdateColumn> { new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.IsCloseRequest, Value = true }, new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.CloseRequestDate, Value = DateTime.UtcNow } }, userId))
+            {
+                _userManagementModel.NotifyUserAccountCloseRequested(_userDetails.FindUserByUserId(userId));
+            }
+            return RedirectToAction("UserAccountClosed");
+        }
         #endregion
 
     }
