@@ -8,6 +8,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Newtonsoft.Json.Linq;
 using Syncfusion.Server.Base;
 using Syncfusion.Server.Base.DataClasses;
 using Syncfusion.Server.Base.Encryption;
@@ -16,16 +17,22 @@ using Xunit;
 namespace IdentityProvider.Tests
 {
     /// <summary>
-    /// Starts the real site as the README does (start.sh) on a copy of src/ with a fresh App_Data, and an SMTP sink.
+    /// Starts the real site as the README does (start.sh) on a copy of src/ with a fresh App_Data, an SMTP sink and the
+    /// stand-in server (stubs/StandIn) for the outside servers, which the site's settings point at.
     /// </summary>
     public sealed class SiteFixture : IDisposable
     {
-        private readonly Process process;
+        private readonly Process process, standIn;
 
         public SiteFixture()
         {
             Port = FreePort();
+            StandInPort = FreePort();
             SiteDir = Path.Combine(Path.GetTempPath(), "idp-site-" + Guid.NewGuid().ToString("n"));
+            Directory.CreateDirectory(SiteDir);
+            SaveStandIn();
+            standIn = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Paths.Root, "stubs", "StandIn", "bin", "Debug", "net48", "StandIn.exe")}\" {StandInPort} \"{StandInFile}\"") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.StartsWith("Stand-in ready", standIn.StandardOutput.ReadLine());
             var src = Path.Combine(Paths.Root, "src");
             Directory.CreateDirectory(Path.Combine(SiteDir, "App_Data"));
             foreach (var name in new[] { "Views", "content" })
@@ -40,12 +47,13 @@ namespace IdentityProvider.Tests
 
             Copy(Path.Combine(src, "App_Data", "EmailTemplates"), Path.Combine(SiteDir, "App_Data", "EmailTemplates"));
             File.Copy(Path.Combine(src, "Global.asax"), Path.Combine(SiteDir, "Global.asax"));
-            File.WriteAllText(Path.Combine(SiteDir, "Web.config"), File.ReadAllText(Path.Combine(src, "Web.config")).Replace("127.0.0.1:5080", "127.0.0.1:" + Port));
+            File.WriteAllText(Path.Combine(SiteDir, "Web.config"), File.ReadAllText(Path.Combine(src, "Web.config")).Replace("127.0.0.1:5080", "127.0.0.1:" + Port).Replace("http://127.0.0.1:5081/", StandInUrl + "/"));
             Symlink(Path.Combine(src, "bin"), Path.Combine(SiteDir, "bin"));
             Mail = new SmtpSink();
             var start = new ProcessStartInfo("bash", Path.Combine(Paths.Root, "start.sh") + " " + Port) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
             start.EnvironmentVariables["SITE_DIR"] = SiteDir;
             start.EnvironmentVariables["SKIP_BUILD"] = "1";
+            start.EnvironmentVariables["STANDIN_PORT"] = StandInPort.ToString();
             process = Process.Start(start);
             process.BeginErrorReadLine();
             string line;
@@ -71,6 +79,18 @@ namespace IdentityProvider.Tests
         public string ConfigFile => Path.Combine(SiteDir, "App_Data", "Configuration.xml");
 
         public SqliteDataProvider Db { get; }
+
+        public int StandInPort { get; }
+
+        /// <summary>The stand-in's address: Web.config's outside URLs (Azure AD sign-in and Graph, cloud home) point under it.</summary>
+        public string StandInUrl => "http://127.0.0.1:" + StandInPort;
+
+        /// <summary>The stand-in's data: "users" (id, email, given_name, family_name, password), "clients" (id, secret,
+        /// redirect_uris), "directory" (Graph users: objectId, userPrincipalName, givenName, surname, displayName, mail).
+        /// After changing it, call SaveStandIn.</summary>
+        public JObject StandIn { get; } = new JObject { ["users"] = new JArray(), ["clients"] = new JArray(), ["directory"] = new JArray() };
+
+        private string StandInFile => Path.Combine(SiteDir, "standin.json");
 
         public SmtpSink Mail { get; }
 
@@ -122,10 +142,23 @@ namespace IdentityProvider.Tests
             Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT OR REPLACE INTO IdP_SystemSettings (Key, Value, ModifiedDate) VALUES (@p0, @p1, @p2)", key, value, DateTime.UtcNow)).Status);
         }
 
+        /// <summary>Adds an entry (an object serialized as the stand-in reads it) to one of its lists and saves.</summary>
+        public void AddToStandIn(string list, object entry)
+        {
+            ((JArray)StandIn[list]).Add(JObject.FromObject(entry));
+            SaveStandIn();
+        }
+
+        public void SaveStandIn() => File.WriteAllText(StandInFile, StandIn.ToString());
+
+        /// <summary>The requests the stand-in received so far: method, url (path and query), body.</summary>
+        public JArray StandInReceived() => JArray.Parse(new WebClient().DownloadString(StandInUrl + "/_received"));
+
         public void Dispose()
         {
             Process.Start("kill", "-TERM " + process.Id).WaitForExit();
             process.WaitForExit(20000);
+            standIn.Kill();
             Mail.Dispose();
             Directory.Delete(SiteDir, true);
         }

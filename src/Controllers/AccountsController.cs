@@ -1318,7 +1318,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             }
             else
             {
-                return Redirect(Url.Action("Login", "Accounts") + "?ReturnUrl=embed?ServerUrl=" + Request.QueryString["ServerUrl"]);
+                return Redirect(Url.Action("Login", "Accounts") + "?ReturnUrl=embed?ServerUrl=" + Url.Encode(Request.QueryString["ServerUrl"]));
             }
         }
 

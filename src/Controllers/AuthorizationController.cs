@@ -206,7 +206,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                         if (externalLoginType.Equals("oauth"))
                         {
-                            return RedirectToAction("OAuthLogin", "Accounts", new { tenantId = clientId.ToString() });
+                            return RedirectToAction("OAuthLogin", "Accounts", new { tenantId = clientId.ToString(), authProviderLocation = (int)(useGlobalProvider ? AuthProviderLocation.Global : AuthProviderLocation.Tenant) });
                         }
 
                         if (externalLoginType.Equals("openid"))
