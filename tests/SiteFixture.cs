@@ -257,7 +257,7 @@ namespace IdentityProvider.Tests
                                 writer.WriteLine("354 go");
                                 while ((line = reader.ReadLine()) != null && line != ".")
                                 {
-                                    message.AppendLine(line);
+                                    message.Append(line).Append("\r\n");
                                 }
 
                                 lock (Messages)
