@@ -561,7 +561,8 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             try
             {
-                HttpRuntime.UnloadAppDomain();
+                // Mono unloads at once and aborts this request: unload once the answer has gone.
+                System.Threading.Tasks.Task.Delay(1000).ContinueWith(task => HttpRuntime.UnloadAppDomain());
                 return Json(new
                 {
                     success = true,
