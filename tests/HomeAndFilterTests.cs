@@ -49,7 +49,7 @@ namespace IdentityProvider.Tests
             var user = site.AddUser("home@example.test", Password);
             var clientId = site.AddTenant("http://home.example.test", "s", user.UserId, user.UserId);
             site.Query("UPDATE IdP_TenantInfo SET TenantStatus = 2 WHERE Id = @p0", clientId);
-            var client = await SignedIn(user.Email);
+            var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("http://home.example.test/site/", (await client.GetAsync("/sites")).Headers.Location.ToString());
             Assert.Equal("Test User", (string)(await Json(client, "/home/getallactivegroupsandusers"))["Data"][user.UserId.ToString()]);
             Assert.Equal("Test User", (string)(await Json(client, "/accounts/getallactivegroupsandusers"))["searchedUser"][user.UserId.ToString()]);
@@ -65,7 +65,7 @@ namespace IdentityProvider.Tests
             var user = site.AddUser($"home{status}{type}@example.test", Password);
             var clientId = site.AddTenant($"http://home{status}{type}.example.test", "s", user.UserId, user.UserId);
             site.Query("UPDATE IdP_TenantInfo SET TenantStatus = @p0, TenantTypeId = @p1 WHERE Id = @p2", status, type, clientId);
-            var client = await SignedIn(user.Email);
+            var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("/manage/homepage", (await client.GetAsync("/")).Headers.Location.ToString());
         }
 
@@ -73,7 +73,7 @@ namespace IdentityProvider.Tests
         public async Task ConsentEmbedAndLanguage()
         {
             var user = site.AddUser("embed@example.test", Password);
-            var client = await SignedIn(user.Email);
+            var client = await site.SignedIn(user.Email, Password);
             var consent = await Referred(client, "/cookie-consent", "http://app.idp.example/page");
             Assert.True((bool)JObject.Parse(await consent.Content.ReadAsStringAsync())["Success"]);
             var cookie = Cookie(consent, "cookie-consent");
@@ -97,7 +97,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ConsentAndCookieCheckRefuseOtherCallers()
         {
-            var client = await SignedIn(site.AddUser("consent@example.test", Password).Email);
+            var client = await site.SignedIn(site.AddUser("consent@example.test", Password).Email, Password);
             var refused = await Referred(client, "/cookie-consent", "http://evil.test/page");
             Assert.Equal("evil.test domain names was not valid.", (string)JObject.Parse(await refused.Content.ReadAsStringAsync())["Message"]);
             Assert.Null(Cookie(refused, "cookie-consent"));
@@ -111,7 +111,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task AdminUnloadsTheAppDomainAndTheSiteKeepsServing()
         {
-            var client = await SignedIn(site.AddUser("unload@example.test", Password, isAdmin: true).Email);
+            var client = await site.SignedIn(site.AddUser("unload@example.test", Password, isAdmin: true).Email, Password);
             Assert.Null(await NewSession(client));
             var unload = await client.PostAsync("/authorization/appdomainunload", new StringContent(string.Empty));
             Assert.True((bool)JObject.Parse(await unload.Content.ReadAsStringAsync())["success"]);
@@ -122,7 +122,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task OthersMayNotUnloadTheAppDomain()
         {
-            var user = await SignedIn(site.AddUser("nounload@example.test", Password).Email);
+            var user = await site.SignedIn(site.AddUser("nounload@example.test", Password).Email, Password);
             Assert.Contains("Permission denied", await (await user.PostAsync("/authorization/appdomainunload", new StringContent(string.Empty))).Content.ReadAsStringAsync());
             Assert.Equal("/login", (await site.Client().PostAsync("/authorization/appdomainunload", new StringContent(string.Empty))).Headers.Location.ToString());
         }
@@ -199,13 +199,6 @@ namespace IdentityProvider.Tests
             Assert.IsType<DeflateStream>(response.Filter);
             Run(new CompressionActionFilter(), anonymous, "/login", encoding: "gzip");
             Assert.IsNotType<GZipStream>(response.Filter);
-        }
-
-        private async Task<HttpClient> SignedIn(string email)
-        {
-            var client = site.Client();
-            Assert.Equal(HttpStatusCode.Found, (await site.SignIn(client, email, Password)).StatusCode);
-            return client;
         }
 
         // A new session cookie on a profile page: the sessions were lost (the application restarted).

@@ -240,8 +240,7 @@ namespace IdentityProvider.Tests
             return user;
         }
 
-        private static Task<HttpResponseMessage> Post(HttpClient client, string url, params string[] pairs) =>
-            client.PostAsync(url, new FormUrlEncodedContent(Enumerable.Range(0, pairs.Length / 2).Select(i => new System.Collections.Generic.KeyValuePair<string, string>(pairs[2 * i], pairs[2 * i + 1]))));
+        private static Task<HttpResponseMessage> Post(HttpClient client, string url, params string[] pairs) => client.PostAsync(url, SiteFixture.Form(pairs));
 
         private static Task<HttpResponseMessage> ClientSignIn(HttpClient client, string url, string email, string clientId, string returnUrl) =>
             Post(client, url, "email", email, "password", Password, "remember", "false", "returnUrl", returnUrl, "clientId", clientId);

@@ -29,7 +29,7 @@ namespace IdentityProvider.Tests
         public async Task ProfilePagesShowTheUserAndTheLanguages()
         {
             Assert.StartsWith("/login", (await site.Client().GetAsync("/user/profile")).Headers.Location.OriginalString);
-            var client = await SignedIn(site.AddUser("j14@example.test", Password));
+            var client = await site.SignedIn(site.AddUser("j14@example.test", Password).Email, Password);
             foreach (var url in new[] { "/user/profile", "/profile/edit", "/profile/notification-settings" })
             {
                 var page = await client.GetStringAsync(url);
@@ -44,7 +44,7 @@ namespace IdentityProvider.Tests
         public async Task ProfileEditIsStoredAndMailedAndLanguageSetsCookies()
         {
             var user = site.AddUser("j15@example.test", Password);
-            var client = await SignedIn(user);
+            var client = await site.SignedIn(user.Email, Password);
             var json = await Post(client, "/user/updateuserprofile", "email", user.Email, "firstname", "anne", "lastname", "van lee", "mobile", "555");
             Assert.Equal("Anne", (string)json["Data"]["detail"]["firstName"]);
             var row = site.Query("SELECT FirstName, LastName, DisplayName, Contact FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0];
@@ -58,7 +58,7 @@ namespace IdentityProvider.Tests
             Directory.CreateDirectory(locale);
             try
             {
-                var response = await client.PostAsync("/user/updateuserlanguagepreference", Form("languageSettings", "fr-FR"));
+                var response = await client.PostAsync("/user/updateuserlanguagepreference", SiteFixture.Form("languageSettings", "fr-FR"));
                 var cookies = string.Join(";", response.Headers.GetValues("Set-Cookie"));
                 Assert.Contains("i18n.userlangtag=fr-fr", cookies);
                 Assert.Contains("i18n.userpreferencetag=true", cookies);
@@ -78,7 +78,7 @@ namespace IdentityProvider.Tests
             SqliteDataProvider.SchemaFile = Path.Combine(Paths.Root, "src", "App_Data", "schema.sql");
             var tenantDb = new SqliteDataProvider((string)site.Query("SELECT ConnectionString FROM IdP_TenantInfo WHERE Id = @p0", clientId).Rows[0][0]);
             Assert.True(tenantDb.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_User (Id, Email) VALUES (@p0, @p1)", user.UserId, user.Email)).Status);
-            var client = await SignedIn(user);
+            var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("password", (string)(await Post(client, "/user/updatepassword", "oldPassword", "wrong", "newPassword", "New#Pass1"))["Data"]["status"]);
             Assert.Equal("success", (string)(await Post(client, "/user/updatepassword", "oldPassword", Password, "newPassword", "New#Pass1"))["Data"]["status"]);
 
@@ -94,7 +94,7 @@ namespace IdentityProvider.Tests
         public async Task UploadedPictureIsServedInEverySizeUntilRemoved()
         {
             var user = site.AddUser("j17@example.test", Password);
-            var client = await SignedIn(user);
+            var client = await site.SignedIn(user.Email, Password);
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Png), "file", "red.png" } };
             var file = (string)JObject.Parse(await (await client.PostAsync("/fileupload/upload", upload)).Content.ReadAsStringAsync())["FileName"];
             var picture = (string)(await Post(client, "/user/updateprofilepicture", "UserId", user.UserId.ToString(), "FileName", file))["picture"];
@@ -127,7 +127,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task NonImagesAndOutsideFilesAreRefusedAsPictures()
         {
-            var client = await SignedIn(site.AddUser("j17-refused@example.test", Password));
+            var client = await site.SignedIn(site.AddUser("j17-refused@example.test", Password).Email, Password);
             var response = await client.PostAsync("/fileupload/upload", new MultipartFormDataContent { { new StringContent("not an image"), "file", "a.png" } });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["FileName"]);
@@ -139,7 +139,7 @@ namespace IdentityProvider.Tests
         public async Task CloseRequestIsStoredMailedCancelledAndDataDownloaded()
         {
             var user = site.AddUser("j18@example.test", Password);
-            var client = await SignedIn(user);
+            var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("/user/profile", (await client.GetAsync("/reactivate-account")).Headers.Location.OriginalString);
             Assert.Equal("/reactivate-account", (await client.GetAsync("/accounts/delete-account")).Headers.Location.OriginalString);
             Assert.Equal(true, site.Query("SELECT IsCloseRequest FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
@@ -181,28 +181,16 @@ namespace IdentityProvider.Tests
             var user = site.AddUser("j18-outside@example.test", Password);
             Directory.CreateDirectory(UserDataFolder(user.UserId));
             File.WriteAllText(Path.Combine(UserDataFolder(user.UserId), "..", "outside.zip"), "not-yours");
-            var response = await (await SignedIn(user)).GetAsync("/user/downloaduserdata?fileName=../outside.zip");
+            var response = await (await site.SignedIn(user.Email, Password)).GetAsync("/user/downloaduserdata?fileName=../outside.zip");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
             Assert.DoesNotContain("not-yours", await response.Content.ReadAsStringAsync());
         }
 
         private string UserDataFolder(Guid userId) => Path.Combine(site.SiteDir, "App_Data", "Temporary_Files", "userdata", userId.ToString());
 
-        private async Task<HttpClient> SignedIn(User user)
-        {
-            var client = site.Client();
-            Assert.Equal(HttpStatusCode.Redirect, (await site.SignIn(client, user.Email, Password)).StatusCode);
-            return client;
-        }
-
         private static async Task<JObject> Post(HttpClient client, string url, params string[] pairs)
         {
-            return JObject.Parse(await (await client.PostAsync(url, Form(pairs))).Content.ReadAsStringAsync());
-        }
-
-        private static FormUrlEncodedContent Form(params string[] pairs)
-        {
-            return new FormUrlEncodedContent(Enumerable.Range(0, pairs.Length / 2).Select(i => new KeyValuePair<string, string>(pairs[2 * i], pairs[2 * i + 1])));
+            return JObject.Parse(await (await client.PostAsync(url, SiteFixture.Form(pairs))).Content.ReadAsStringAsync());
         }
 
         private static async Task<byte[]> Image(HttpClient client, string url)

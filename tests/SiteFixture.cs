@@ -137,6 +137,26 @@ namespace IdentityProvider.Tests
             return client.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { { "email", email }, { "password", password }, { "remember", "false" } }));
         }
 
+        /// <summary>A client signed in through the login form.</summary>
+        public async System.Threading.Tasks.Task<HttpClient> SignedIn(string email, string password)
+        {
+            var client = Client();
+            Assert.Equal(HttpStatusCode.Found, (await SignIn(client, email, password)).StatusCode);
+            return client;
+        }
+
+        /// <summary>Form content from name, value, name, value, ...</summary>
+        public static FormUrlEncodedContent Form(params string[] pairs)
+        {
+            var fields = new List<KeyValuePair<string, string>>();
+            for (var i = 0; i + 1 < pairs.Length; i += 2)
+            {
+                fields.Add(new KeyValuePair<string, string>(pairs[i], pairs[i + 1]));
+            }
+
+            return new FormUrlEncodedContent(fields);
+        }
+
         public void SetSetting(string key, string value)
         {
             Assert.True(Db.ExecuteNonQuery(new SqlQuery("INSERT OR REPLACE INTO IdP_SystemSettings (Key, Value, ModifiedDate) VALUES (@p0, @p1, @p2)", key, value, DateTime.UtcNow)).Status);

@@ -64,7 +64,7 @@ namespace IdentityProvider.Tests
             Assert.Contains("name=\"email\"", page);
             Assert.Contains("Azure ADFS", page);
             site.AddUser("j3@example.test", "Secret#123");
-            await client.PostAsync("/login", new FormUrlEncodedContent(new[] { Pair("email", "j3@example.test"), Pair("password", "Secret#123") }));
+            await client.PostAsync("/login", SiteFixture.Form("email", "j3@example.test", "password", "Secret#123"));
             var again = await client.GetAsync("/login?ReturnUrl=%2fuser%2fprofile");
             Assert.Equal(HttpStatusCode.Redirect, again.StatusCode);
             Assert.Equal("/user/profile", again.Headers.Location.ToString());
@@ -85,10 +85,8 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task PostWithoutAntiForgeryTokenIsDenied()
         {
-            var response = await site.Client().PostAsync("/accounts/externallogin", new FormUrlEncodedContent(new[] { Pair("provider", "Azure ADFS") }));
+            var response = await site.Client().PostAsync("/accounts/externallogin", SiteFixture.Form("provider", "Azure ADFS"));
             Assert.Contains("Access denied", await response.Content.ReadAsStringAsync());
         }
-
-        internal static System.Collections.Generic.KeyValuePair<string, string> Pair(string key, string value) => new System.Collections.Generic.KeyValuePair<string, string>(key, value);
     }
 }
