@@ -34,7 +34,8 @@ namespace Syncfusion.Server.IdentityProvider
             {
                 // Only the path is lowercased. Outgoing links such as "Home/Index" become
                 // "home/index".
-                path.VirtualPath = path.VirtualPath.ToLowerInvariant();
+                var query = path.VirtualPath.IndexOf('?');
+                path.VirtualPath = query < 0 ? path.VirtualPath.ToLowerInvariant() : path.VirtualPath.Substring(0, query).ToLowerInvariant() + path.VirtualPath.Substring(query);
             }
 
             return path;

@@ -85,6 +85,7 @@ namespace IdentityProvider.Tests
             await Browse(client, await Challenge(client, action, settings, null), id, "/sites");
             var row = site.Query("SELECT Email, DisplayName FROM IdP_User WHERE Id = @p0", known.UserId).Rows[0];
             Assert.Equal(new object[] { id + "@ext.test", "Ext Person" }, row.ItemArray);
+            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/user/profile")).StatusCode);
 
             var taken = Person(site.AddUser(Guid.NewGuid() + "@local.test", "Pass-word1").Email);
             client = site.Client();

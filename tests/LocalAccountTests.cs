@@ -102,7 +102,7 @@ namespace IdentityProvider.Tests
             Assert.Equal("http://other.example.test/bye", Location(bye));
             Assert.Contains("<h1>Bad Request</h1>", await client.GetStringAsync("/authorization/logout"));
             var oauth = await client.GetAsync("/oauth/logout?redirect_uri=" + Uri.EscapeDataString("http://other.example.test/bye"));
-            Assert.Equal("/authorization/logout?returnurl=http%3a%2f%2fother.example.test%2fbye", Location(oauth));
+            Assert.Equal("/authorization/logout?returnUrl=http%3A%2F%2Fother.example.test%2Fbye", Location(oauth));
 
             // From the access-denied page of a sign-in for authorize: back to authorize, the state's case restored.
             var from = site.BaseUrl + "/authorization/login?returnurl=%2foauth%2fv1%2fauthorize%26client_id%3dabc%26state%3dxyz";

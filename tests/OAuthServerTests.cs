@@ -132,7 +132,7 @@ namespace IdentityProvider.Tests
         {
             var url = Authorize(clientId.ToString(), redirectUri);
             var login = (await client.GetAsync(url)).Headers.Location.ToString();
-            Assert.StartsWith("/authorization/login?returnurl=%2foauth%2fv1%2fauthorize%26client_id%3d" + clientId, login);
+            Assert.StartsWith("/authorization/login?ReturnUrl=%2Foauth%2Fv1%2Fauthorize%26client_id%3D" + clientId, login);
             Assert.Contains("name=\"password\"", await client.GetStringAsync(login));
             var signedIn = await client.PostAsync(login, new FormUrlEncodedContent(Form("email", email, "password", Password, "remember", "false", "returnUrl", site.BaseUrl + url, "clientId", clientId.ToString())));
             Assert.Equal(HttpStatusCode.Found, signedIn.StatusCode);

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -41,10 +42,15 @@ namespace IdentityProvider.Tests
         public async Task UnusableDatabaseShowsConnectionError()
         {
             var db = Path.Combine(site.SiteDir, "App_Data", "IdP.db");
+
+            // A setting with an old date: the running site keeps its loaded settings, a newly started one reads it.
+            site.Query("INSERT OR REPLACE INTO IdP_SystemSettings (Key, Value, ModifiedDate) VALUES ('LoginLogo', '/restarted.svg', @p0)", new DateTime(2000, 1, 1));
             File.Move(db, db + ".moved");
             Directory.CreateDirectory(db);
             try
             {
+                Assert.Contains("Unable to connect to the database", await site.Client().GetStringAsync("/login"));
+                await Restart();
                 Assert.Contains("Unable to connect to the database", await site.Client().GetStringAsync("/login"));
             }
             finally
@@ -53,7 +59,13 @@ namespace IdentityProvider.Tests
                 File.Move(db + ".moved", db);
             }
 
-            Assert.Contains("name=\"password\"", await site.Client().GetStringAsync("/login"));
+            var page = await site.Client().GetStringAsync("/login");
+            Assert.Contains("name=\"password\"", page);
+            Assert.Contains("/restarted.svg", page);
+
+            // Startup reads the sign-in settings from the database: start again with it usable.
+            site.Query("DELETE FROM IdP_SystemSettings WHERE Key = 'LoginLogo'");
+            await Restart();
         }
 
         [Fact]
@@ -87,6 +99,13 @@ namespace IdentityProvider.Tests
         {
             var response = await site.Client().PostAsync("/accounts/externallogin", SiteFixture.Form("provider", "Azure ADFS"));
             Assert.Contains("Access denied", await response.Content.ReadAsStringAsync());
+        }
+
+        // A changed Web.config restarts the application; the next request starts it.
+        private async Task Restart()
+        {
+            File.SetLastWriteTimeUtc(Path.Combine(site.SiteDir, "Web.config"), DateTime.UtcNow);
+            await Task.Delay(3000);
         }
     }
 }

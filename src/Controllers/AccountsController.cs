@@ -1471,6 +1471,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             if (user.Email != email)
                             {
                                 updatedColumnValues.Add(new UpdateColumn() { ColumnName = SearchManager.Email, Value = email });
+                                user.Email = email;
                             }
                             _userManagement.UpdateUserProfileDetails(updatedColumnValues, user.UserId);
                         }
@@ -1663,6 +1664,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             if (user.Email != email)
                             {
                                 updatedColumnValues.Add(new UpdateColumn() { ColumnName = SearchManager.Email, Value = email });
+                                user.Email = email;
                             }
                             _userManagement.UpdateUserProfileDetails(updatedColumnValues, user.UserId);
                         }

@@ -49,11 +49,12 @@ namespace Syncfusion.IdentityProvider.Handlers
             if ((GlobalAppSettings.SystemSettings == null || GlobalAppSettings.SystemSettings.SqlConfiguration == null || string.IsNullOrWhiteSpace(GlobalAppSettings.SystemSettings.SqlConfiguration.ConnectionString)) && GlobalAppSettings.IsConfigurationFileExists())
             {
                 // When loading fails, the route data has no controller yet, so the error route is
-                // filled in here; note that control still falls through to the final return.
+                // filled in here and returned.
                 if (!GlobalAppSettings.InitializeTenantSystemSettings())
                 {
                     routeData.Values.Add("controller", "Error");
                     routeData.Values.Add("action", "ConnectionError");
+                    return routeData;
                 }
             }
             else
