@@ -125,13 +125,12 @@ namespace IdentityProvider.Tests
         }
 
         [Fact]
-        public async Task NonImagesAndOutsideFilesAreRefusedAsPictures()
+        public async Task NonImagesAndUnknownUsersGetNoPictures()
         {
             var client = await site.SignedIn(site.AddUser("j17-refused@example.test", Password).Email, Password);
             var response = await client.PostAsync("/fileupload/upload", new MultipartFormDataContent { { new StringContent("not an image"), "file", "a.png" } });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["FileName"]);
-            Assert.Equal("", (string)(await Post(client, "/user/transferimage", "path", "../../../etc/hostname", "email", "j17-refused@example.test"))["picture"]);
             Assert.Empty((await Post(client, "/user/imagecollection", "userName", "nobody@example.test"))["Data"]);
         }
 

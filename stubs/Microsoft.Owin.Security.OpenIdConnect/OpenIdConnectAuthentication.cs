@@ -74,7 +74,7 @@ namespace Microsoft.Owin.Security.OpenIdConnect
                 Scope = Options.Scope,
                 Nonce = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N")
             };
-            await Options.Notifications.RedirectToIdentityProvider(new RedirectToIdentityProviderNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>(Context, Options) { ProtocolMessage = message });
+            await Options.Notifications.RedirectToIdentityProvider(new RedirectToIdentityProviderNotification<OpenIdConnectMessage, OpenIdConnectAuthenticationOptions>(Context) { ProtocolMessage = message });
             properties.Dictionary[NonceKey] = message.Nonce;
             message.State = StatePrefix + Options.StateDataFormat.Protect(properties);
             Response.Redirect(message.CreateAuthenticationRequestUrl());

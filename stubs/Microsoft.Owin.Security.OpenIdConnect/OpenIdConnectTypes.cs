@@ -62,19 +62,14 @@ namespace Microsoft.Owin.Security.Notifications
 {
     public class RedirectToIdentityProviderNotification<TMessage, TOptions>
     {
-        public RedirectToIdentityProviderNotification(IOwinContext context, TOptions options)
+        public RedirectToIdentityProviderNotification(IOwinContext context)
         {
             OwinContext = context;
-            Options = options;
         }
 
         public IOwinContext OwinContext { get; }
 
         public IOwinRequest Request => OwinContext.Request;
-
-        public IOwinResponse Response => OwinContext.Response;
-
-        public TOptions Options { get; }
 
         public TMessage ProtocolMessage { get; set; }
     }

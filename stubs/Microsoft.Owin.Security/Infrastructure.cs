@@ -71,7 +71,7 @@ namespace Microsoft.Owin.Security.Infrastructure
         async Task<AuthenticateResult> IAuthenticationSource.AuthenticateResultAsync()
         {
             AuthenticationTicket ticket = await AuthenticateAsync().ConfigureAwait(false);
-            return ticket?.Identity == null ? null : new AuthenticateResult(ticket.Identity, ticket.Properties, _baseOptions.Description);
+            return ticket?.Identity == null ? null : new AuthenticateResult(ticket.Identity, ticket.Properties);
         }
 
         async Task IAuthenticationSource.ApplyResponseAsync()

@@ -92,18 +92,15 @@ namespace Microsoft.Owin.Security
 
     public class AuthenticateResult
     {
-        public AuthenticateResult(ClaimsIdentity identity, AuthenticationProperties properties, AuthenticationDescription description)
+        public AuthenticateResult(ClaimsIdentity identity, AuthenticationProperties properties)
         {
             Identity = identity;
             Properties = properties;
-            Description = description;
         }
 
         public ClaimsIdentity Identity { get; }
 
         public AuthenticationProperties Properties { get; }
-
-        public AuthenticationDescription Description { get; }
     }
 
     public class AuthenticationDescription

@@ -17,8 +17,6 @@ namespace Microsoft.Owin
 
         IAuthenticationManager Authentication { get; }
 
-        IDictionary<string, object> Environment { get; }
-
         T Get<T>(string key);
 
         IOwinContext Set<T>(string key, T value);
@@ -26,8 +24,6 @@ namespace Microsoft.Owin
 
     public interface IOwinRequest
     {
-        IOwinContext Context { get; }
-
         string Method { get; }
 
         string Scheme { get; }
@@ -55,8 +51,6 @@ namespace Microsoft.Owin
 
     public interface IOwinResponse
     {
-        IOwinContext Context { get; }
-
         int StatusCode { get; set; }
 
         string ContentType { get; set; }
@@ -78,8 +72,8 @@ namespace Microsoft.Owin
         private OwinContext(HttpContextBase httpContext)
         {
             Environment = new Dictionary<string, object>(StringComparer.Ordinal) { { typeof(HttpContextBase).FullName, httpContext } };
-            Request = new OwinRequest(this, httpContext.Request);
-            Response = new OwinResponse(this, httpContext.Response);
+            Request = new OwinRequest(httpContext.Request);
+            Response = new OwinResponse(httpContext.Response);
             Authentication = new AuthenticationManager(this);
         }
 
@@ -89,7 +83,7 @@ namespace Microsoft.Owin
 
         public IAuthenticationManager Authentication { get; }
 
-        public IDictionary<string, object> Environment { get; }
+        private IDictionary<string, object> Environment { get; }
 
         public T Get<T>(string key) => Environment.TryGetValue(key, out object value) && value is T typed ? typed : default(T);
 
@@ -117,13 +111,10 @@ namespace Microsoft.Owin
     {
         private readonly HttpRequestBase _request;
 
-        public OwinRequest(IOwinContext context, HttpRequestBase request)
+        public OwinRequest(HttpRequestBase request)
         {
-            Context = context;
             _request = request;
         }
-
-        public IOwinContext Context { get; }
 
         public string Method => _request.HttpMethod;
 
@@ -154,14 +145,11 @@ namespace Microsoft.Owin
     {
         private readonly HttpResponseBase _response;
 
-        public OwinResponse(IOwinContext context, HttpResponseBase response)
+        public OwinResponse(HttpResponseBase response)
         {
-            Context = context;
             _response = response;
             Cookies = new ResponseCookieCollection(response.Cookies);
         }
-
-        public IOwinContext Context { get; }
 
         public int StatusCode
         {
@@ -223,8 +211,6 @@ namespace Microsoft.Owin
         {
             _cookies = cookies;
         }
-
-        public void Append(string key, string value) => Append(key, value, new CookieOptions());
 
         public void Append(string key, string value, CookieOptions options)
         {

@@ -14,12 +14,6 @@ namespace Microsoft.Owin
 
         public bool HasValue => !string.IsNullOrEmpty(Value);
 
-        public bool StartsWithSegments(PathString other)
-        {
-            string value = Value ?? string.Empty, prefix = other.Value ?? string.Empty;
-            return value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) && (value.Length == prefix.Length || value[prefix.Length] == '/');
-        }
-
         public bool Equals(PathString other) => string.Equals(Value ?? string.Empty, other.Value ?? string.Empty, StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object obj) => obj is PathString other && Equals(other);

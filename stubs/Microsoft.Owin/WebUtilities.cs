@@ -8,11 +8,6 @@ namespace Microsoft.Owin.Infrastructure
 {
     public static class WebUtilities
     {
-        public static string AddQueryString(string uri, string name, string value)
-        {
-            return AddQueryString(uri, new[] { new KeyValuePair<string, string>(name, value) });
-        }
-
         // Appends the pairs whose value is not null, escaped, to the URI.
         public static string AddQueryString(string uri, IEnumerable<KeyValuePair<string, string>> parameters)
         {
