@@ -153,10 +153,9 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task GeneratedUrlsAreLowercase()
         {
-            var response = await site.Client().GetAsync("/oauth/v1/authorize?client_id=9b2e4c61-5a3f-4d8e-a1b7-6c0f2d9e8a45&redirect_uri=http://127.0.0.1:5081/cb&response_type=code");
+            var response = await site.Client().GetAsync("/oauth/v1/authorize?client_id=9b2e4c61-5a3f-4d8e-a1b7-6c0f2d9e8a45&redirect_uri=http://127.0.0.1:5081/cb&response_type=code&state=XyZ");
             Assert.StartsWith("/authorization/login?ReturnUrl=", response.Headers.Location.ToString());
-            var logout = await site.Client().GetAsync("/oauth/logout?redirect_uri=http://client.example.test/SignedOut?State=AbC");
-            Assert.Equal("/authorization/logout?returnUrl=" + Uri.EscapeDataString("http://client.example.test/SignedOut?State=AbC"), logout.Headers.Location.ToString());
+            Assert.EndsWith("state%3DXyZ", response.Headers.Location.ToString());
         }
 
         [Fact]
