@@ -174,7 +174,9 @@ namespace IdentityProvider.Tests
             Assert.Equal("../Error/AccessDeniedWithoutLayout", ((ViewResult)Run(new HasOwnerAccess(), signedIn, "/x", id: other.ToString())).ViewName);
             Assert.IsType<EmptyResult>(Run(new HasOwnerAccess(), signedIn, "/x", id: mine.ToString()));
             Assert.Equal("login", ((RedirectToRouteResult)Run(new AppAdminActionFilter(), anonymous, "/x")).RouteValues["action"]);
-            Assert.IsType<EmptyResult>(Run(new AppAdminActionFilter(), signedIn, "/x"));
+            Assert.Equal("../Home/PermissionDenied", ((ViewResult)Run(new AppAdminActionFilter(), signedIn, "/x")).ViewName);
+            var admin = site.AddUser("app-admin@example.test", Password, isAdmin: true);
+            Assert.IsType<EmptyResult>(Run(new AppAdminActionFilter(), new ServerPrincipal(new GenericIdentity(admin.Email, "Forms"), admin.UserId, admin.Email), "/x"));
         }
 
         [Fact]

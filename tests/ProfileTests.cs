@@ -50,9 +50,21 @@ namespace IdentityProvider.Tests
             var row = site.Query("SELECT FirstName, LastName, DisplayName, Contact FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0];
             Assert.Equal(new object[] { "Anne", "Van Lee", "Anne Van Lee", "555" }, row.ItemArray);
             Assert.NotNull(site.Mail.WaitFor(user.Email, "profile has been updated"));
+
+            // The form names another account's email: the signed-in user's own profile is the one updated.
+            var other = site.AddUser("j15-other@example.test", Password);
+            await Post(client, "/user/updateuserprofile", "email", other.Email, "firstname", "eve", "lastname", "x", "mobile", "666");
+            Assert.Equal(new object[] { "Test", DBNull.Value }, site.Query("SELECT FirstName, Contact FROM IdP_User WHERE Id = @p0", other.UserId).Rows[0].ItemArray);
+            Assert.Equal("Eve", site.Query("SELECT FirstName FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
+
+            // A token goes back only to a client site's address.
+            site.AddTenant("http://tenant.example.test", "s", user.UserId);
             json = await Post(client, "/user/updateuserprofile", "email", user.Email, "firstname", "anne", "lastname", "lee", "mobile", "555", "returnurl", "http://tenant.example.test/app");
             Assert.Equal("http://tenant.example.test/app", (string)json["Data"]["returnUrl"]);
             Assert.NotEmpty((string)json["Data"]["accessToken"]);
+            json = await Post(client, "/user/updateuserprofile", "email", user.Email, "firstname", "anne", "lastname", "lee", "mobile", "555", "returnurl", "http://evil.example.test/app");
+            Assert.Null(json["Data"]["accessToken"]);
+            Assert.Null(json["Data"]["returnUrl"]);
 
             var locale = Path.Combine(site.SiteDir, "locale", "fr-FR");
             Directory.CreateDirectory(locale);
@@ -91,12 +103,34 @@ namespace IdentityProvider.Tests
         }
 
         [Fact]
+        public async Task UpdatesTheDatabaseRefusesAreReportedAsFailed()
+        {
+            var user = site.AddUser("j16-refused@example.test", Password);
+            var client = await site.SignedIn(user.Email, Password);
+            Assert.True(site.Db.ExecuteNonQuery(new SqlQuery($"CREATE TRIGGER refuse_j16 BEFORE UPDATE OF Password, FirstName ON IdP_User WHEN NEW.Id = '{user.UserId}' BEGIN SELECT RAISE(ABORT, 'refused'); END")).Status);
+            try
+            {
+                Assert.Equal("error", (string)(await Post(client, "/user/updatepassword", "oldPassword", Password, "newPassword", "New#Pass1"))["Data"]["status"]);
+                Assert.Equal("error", (string)(await Post(client, "/user/updateuserprofile", "email", user.Email, "firstname", "anne", "lastname", "lee", "mobile", "555"))["Data"]["status"]);
+            }
+            finally
+            {
+                site.Db.ExecuteNonQuery(new SqlQuery("DROP TRIGGER refuse_j16"));
+            }
+        }
+
+        [Fact]
         public async Task UploadedPictureIsServedInEverySizeUntilRemoved()
         {
             var user = site.AddUser("j17@example.test", Password);
             var client = await site.SignedIn(user.Email, Password);
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Png), "file", "red.png" } };
             var file = (string)JObject.Parse(await (await client.PostAsync("/fileupload/upload", upload)).Content.ReadAsStringAsync())["FileName"];
+
+            // Another user who is not an admin changes nobody else's picture.
+            var other = await site.SignedIn(site.AddUser("j17-other@example.test", Password).Email, Password);
+            Assert.Equal("", (string)(await Post(other, "/user/updateprofilepicture", "UserId", user.UserId.ToString(), "FileName", file))["picture"]);
+            Assert.Equal(DBNull.Value, site.Query("SELECT Picture FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
             var picture = (string)(await Post(client, "/user/updateprofilepicture", "UserId", user.UserId.ToString(), "FileName", file))["picture"];
             Assert.Equal(picture, site.Query("SELECT Picture FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
             Assert.NotNull(site.Mail.WaitFor(user.Email, "profile picture has been updated"));
@@ -109,6 +143,8 @@ namespace IdentityProvider.Tests
             var transferred = (string)(await Post(client, "/user/transferimage", "path", "/content/images/common/profilepictures/default.png", "email", user.Email))["picture"];
             Assert.Equal(new[] { transferred, picture }, (await Post(client, "/user/imagecollection", "userName", user.Email))["Data"].Select(t => (string)t));
 
+            Assert.False((bool)(await Post(other, "/user/deleteavatar", "id", user.UserId.ToString()))["success"]);
+            Assert.Equal(transferred, site.Query("SELECT Picture FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
             Assert.True((bool)(await Post(client, "/user/deleteavatar", "id", user.UserId.ToString()))["success"]);
             Assert.Equal(DBNull.Value, site.Query("SELECT Picture FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
             Assert.Equal(DefaultAvatar(), await Image(client, $"/user/avatar/{user.UserId}/64.png"));
@@ -138,6 +174,7 @@ namespace IdentityProvider.Tests
         public async Task CloseRequestIsStoredMailedCancelledAndDataDownloaded()
         {
             var user = site.AddUser("j18@example.test", Password);
+            site.AddTenant("http://tenant.example.test", "s", user.UserId);
             var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("/user/profile", (await client.GetAsync("/reactivate-account")).Headers.Location.OriginalString);
             Assert.Equal("/reactivate-account", (await client.GetAsync("/accounts/delete-account")).Headers.Location.OriginalString);

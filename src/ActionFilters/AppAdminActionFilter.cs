@@ -31,7 +31,7 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
             }
             else
             {
-                clientId = new Guid(((filterContext).RouteData.Values["clientId"]).ToString());
+                Guid.TryParse(((filterContext).RouteData.Values["clientId"]).ToString(), out clientId);
             }
             if (((filterContext).RouteData.Values["applicationId"]) != null)
             {
@@ -43,6 +43,11 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
                 filterContext.Result = new RedirectToRouteResult(new RouteValueDictionary {
                     {"controller", "accounts"},
                     {"action", "login"}});
+            }
+            else if (!new GlobalAppSettings().IsAdmin(userId))
+            {
+                // if user is not an admin
+                filterContext.Result = new ViewResult { ViewName = "../Home/PermissionDenied" };
             }
             base.OnActionExecuting(filterContext);
         }

@@ -41,7 +41,7 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
                     }
                 }
             }
-            response.AppendHeader("Vary", "Content-Encoding");
+            response.AppendHeader("Vary", "Accept-Encoding");
         }
         /// <summary>
         /// IsGZipSupported

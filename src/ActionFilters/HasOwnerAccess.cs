@@ -31,9 +31,8 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
                 Guid userId = ((ServerPrincipal)(filterContext).HttpContext.User).UserId;
                 var tenantInfoId = (filterContext).HttpContext.Request.RequestContext.RouteData.Values["Id"];
                 //If the tenantInfo is not owned by the user return view access is denied
-                if (tenantInfoId != null && !string.IsNullOrWhiteSpace(tenantInfoId.ToString()))
+                if (tenantInfoId != null && Guid.TryParse(tenantInfoId.ToString(), out Guid tenantId))
                 {
-                    var tenantId = Guid.Parse(tenantInfoId.ToString());
                     var tenantInfo = new TenantInformationManagement().GetTenantDetails(tenantId);
                     if (tenantInfo == null || tenantInfo.User == null || (userId != tenantInfo.User.UserId) || (tenantInfo.TenantTypeId != 3 && tenantInfo.TenantTypeId != 4))
                     {
@@ -43,7 +42,7 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
                 }
                 else
                 {
-                    //if the tenant information id is null or empty display the Error 404 page
+                    //if the tenant information id is null, empty or not an id display the Error 404 page
                     filterContext.Result = new ViewResult { ViewName = "../Error/HttpError404" };
                 }
             }

@@ -85,6 +85,10 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             {
 
                 User user = _userDetails.FindUserByUserId(Guid.Parse(Request["id"].ToString()));
+                if ((HttpContext.User as ServerPrincipal).UserId != user.UserId && !new GlobalAppSettings().IsAdmin((HttpContext.User as ServerPrincipal).UserId))
+                {
+                    throw new UnauthorizedAccessException("Only an administrator can delete another user's picture.");
+                }
                 if ((HttpContext.User as ServerPrincipal).UserId == user.UserId)
                 {
                     _userManagementModel.UpdateProfilePictureByUser(ControllerContext, user.UserId, user.Email, user.FirstName + " " + user.LastName);
@@ -196,9 +200,13 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     var Ipaddress = Request.UserHostAddress;
                     newPassword = Convert.ToBase64String(Cryptography.Encryption("\"" + newPassword + "\""));
                     var tokenString = _tokenCryptography.Encrypt(newPassword, Ipaddress);
-                    var success = _userManagementModel.ChangePassword(Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenString)), (HttpContext.User as ServerPrincipal).UserId).ApiStatus;
+                    var success = ((ApiData)_userManagementModel.ChangePassword(Convert.ToBase64String(Encoding.UTF8.GetBytes(tokenString)), (HttpContext.User as ServerPrincipal).UserId).Data).Success;
+                    if (!success)
+                    {
+                        return Json(new { Data = new { success = false, status = "error", message = "Password update has failed." } });
+                    }
                     _userManagementModel.PasswordUpdateByUser(ControllerContext, (HttpContext.User as ServerPrincipal).UserId, user.Email, user.FirstName + " " + user.LastName);
-                    if (success && !string.IsNullOrEmpty(returnUrl))
+                    if (success && !string.IsNullOrEmpty(returnUrl) && IsAllowedReturnUrl(returnUrl))
                     {
                         return Json(new
                         {
@@ -246,6 +254,10 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             try
             {
                 DateTime modifiedDate = DateTime.UtcNow;
+                if ((HttpContext.User as ServerPrincipal).UserId != selection.UserId && !new GlobalAppSettings().IsAdmin((HttpContext.User as ServerPrincipal).UserId))
+                {
+                    throw new UnauthorizedAccessException("Only an administrator can update another user's picture.");
+                }
                 User user = _userDetails.GetUserByUserId(selection.UserId);
                 string currentTimeZone = GlobalAppSettings.GetFormattedTimeZone(modifiedDate, selection.UserId);
                 string profilePictureFileName = UserModel.UpdateUserAvatarDetails(selection, modifiedDate);
@@ -275,7 +287,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 var returnUrl = HttpContext.Request["returnurl"] != null ? new Uri(HttpContext.Request["returnurl"]).ToString() != new Uri(Request.Url.AbsoluteUri).GetLeftPart(UriPartial.Authority) ? new Uri(HttpContext.Request["returnurl"]).ToString() : string.Empty : string.Empty;
                 var returnUrlHost = HttpContext.Request["returnurl"] != null ? new Uri(HttpContext.Request["returnurl"]).DnsSafeHost : new Uri(Request.Url.AbsoluteUri).DnsSafeHost;
                 var accessToken = string.Empty;
-                User userDetail = new() { Email = HttpContext.Request["email"], FirstName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]), LastName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]), Contact = HttpContext.Request["mobile"], DisplayName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]) + " " + CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]) };
+                User userDetail = new() { Email = (HttpContext.User as ServerPrincipal).UserEmail, FirstName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]), LastName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]), Contact = HttpContext.Request["mobile"], DisplayName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]) + " " + CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]) };
                 User previousValue = _userDetails.FindUserByEmail(userDetail.Email);
                 Dictionary<string, string> detail = new() { { "userId", previousValue.UserId.ToString() }, { "firstName", previousValue.FirstName == CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["firstname"]) ? null : CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["firstname"]) }, { "lastName", previousValue.LastName == CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["lastname"]) ? null : CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["lastname"]) }, { "mobile", previousValue.Contact == Request["mobile"] ? null : Request["mobile"] }, { "email", previousValue.Email }, { "previousFirstName", previousValue.FirstName }, { "previousMobile", previousValue.Contact }, { "previousLastName", previousValue.LastName } };
                 DateTime modifiedDate = DateTime.UtcNow;
@@ -288,10 +300,14 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.ModifiedDate, Value = modifiedDate }
                 };
                 var updateUserDetails = _userDetails.UpdateUserProfileDetails(columns, previousValue.UserId);
+                if (!updateUserDetails)
+                {
+                    return Json(new { Data = new { success = false, status = "error", message = "User profile update failed." } });
+                }
                 _userManagementModel.ProfileUpdateByUser(ControllerContext, detail, userDetail.Email, userDetail.DisplayName, returnUrlHost);
                 HttpContext.Session["displayname"] = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]) + " " + CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]);
-                HttpContext.Session["emailaddress"] = HttpContext.Request["email"];
-                if (updateUserDetails && !string.IsNullOrEmpty(returnUrl))
+                HttpContext.Session["emailaddress"] = userDetail.Email;
+                if (updateUserDetails && !string.IsNullOrEmpty(returnUrl) && IsAllowedReturnUrl(returnUrl))
                 {
                     userDetail.UserId = previousValue.UserId;
                     accessToken = _userProfile.GenerateUserToken(userDetail);
@@ -334,10 +350,14 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 };
                 User user = _userDetails.GetUserDetail_ByEmail((HttpContext.User as ServerPrincipal).UserEmail);
                 bool updateUserPreference = _userDetails.AddOrUpdateUserPreferenceDetails(columnsLanguageSetting, (HttpContext.User as ServerPrincipal).UserId);
+                if (!updateUserPreference)
+                {
+                    return Json(new { Data = new { success = false, status = "error", message = "Account preference update failed." } });
+                }
                 UserPreference userPreferenceDetail = _userDetails.GetUserPreferenceLanguageSettings((System.Web.HttpContext.Current.User as ServerPrincipal).UserId);
                 HttpContext.Response.Cookies.Add(new HttpCookie("i18n.userlangtag") { Value = userPreferenceDetail.LanguageSettings.Language, HttpOnly = true, Expires = DateTime.UtcNow.AddYears(1) });
                 HttpContext.Response.Cookies.Add(new HttpCookie("i18n.userpreferencetag") { Value = "true", HttpOnly = true, Expires = DateTime.UtcNow.AddYears(1) });
-                if (updateUserPreference && !string.IsNullOrEmpty(returnUrl))
+                if (updateUserPreference && !string.IsNullOrEmpty(returnUrl) && IsAllowedReturnUrl(returnUrl))
                 {
                     string accessPreferenceToken = string.Empty;
                     accessPreferenceToken = _userProfile.GenerateUserPreferenceToken(user, userPreferenceDetail);
@@ -417,7 +437,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public JsonResult UserAccountDeleteCancelRequest(string returnUrl)
         {
             bool status = false;
-            var returnUrlFromReferrer = HttpUtility.ParseQueryString(Request.UrlReferrer.Query)["returnUrl"];
+            var returnUrlFromReferrer = HttpUtility.ParseQueryString(Request.UrlReferrer?.Query ?? string.Empty)["returnUrl"];
             try
             {
                 Guid userId = (HttpContext.User as ServerPrincipal).UserId;
@@ -428,7 +448,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             {
                 LogExtension.LogError(string.Empty, "Error in cancelling user account delete request.", ex, MethodBase.GetCurrentMethod(), "");
             }
-            return Json(new { Success = status, ReturnUrl = status ? string.IsNullOrWhiteSpace(returnUrlFromReferrer) ? Url.Action("ProfilePage", "User") : returnUrlFromReferrer : null });
+            return Json(new { Success = status, ReturnUrl = status ? string.IsNullOrWhiteSpace(returnUrlFromReferrer) || !IsAllowedReturnUrl(returnUrlFromReferrer) ? Url.Action("ProfilePage", "User") : returnUrlFromReferrer : null });
         }
 
         /// <summary>

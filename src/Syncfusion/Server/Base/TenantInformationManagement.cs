@@ -57,6 +57,14 @@ namespace Syncfusion.Server.Base
             return ReadDetails(new SqlQuery(DetailQuery + "JOIN IdP_TenantUser tu ON tu.TenantInfoId = ti.Id WHERE tu.UserId = @p0 AND tu.IsActive = @p1 AND ti.IsDeleted = @p2", userId, true, false));
         }
 
+        /// <summary>Whether the address (scheme, host and port) is a tenant's site or custom domain.</summary>
+        public bool IsTenantAddress(string authority)
+        {
+            return Read(new SqlQuery("SELECT DNS, CustomDomain FROM IdP_Tenant")).Rows.Cast<DataRow>()
+                .SelectMany(row => new[] { Text(row, "DNS"), Text(row, "CustomDomain") })
+                .Any(address => Uri.TryCreate(address, UriKind.Absolute, out Uri uri) && string.Equals(uri.GetLeftPart(UriPartial.Authority), authority, StringComparison.OrdinalIgnoreCase));
+        }
+
         /// <summary>The system settings stored in a tenant's own database.</summary>
         public SystemSettings GetSystemSettingsForTenant(string connectionString)
         {
