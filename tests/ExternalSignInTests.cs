@@ -48,6 +48,11 @@ namespace IdentityProvider.Tests
             Assert.Contains("login_hint=" + Uri.EscapeDataString(email), challenge.Headers.Location.ToString());
             Assert.Equal("/user/profile", (await ViaStandIn(client, challenge.Headers.Location.ToString())).Headers.Location.ToString());
             Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/user/profile")).StatusCode);
+
+            // Through the client sites' sign-in, a return address that is not a client site's leads to the profile page.
+            var other = site.Client();
+            challenge = await other.GetAsync("/authorization/externallogin?returnUrl=" + Uri.EscapeDataString("http://evil.example.test/x") + "&clientId=");
+            Assert.Equal("/user/profile", (await ViaStandIn(other, challenge.Headers.Location + "&user=" + site.Query("SELECT ExternalProviderId FROM IdP_User WHERE Email = @p0", email).Rows[0][0])).Headers.Location.ToString());
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace IdentityProvider.Tests
             Assert.Contains("i18n.userlangtag=en-US", cookies);
             Assert.Contains("i18n.userpreferencetag=false", cookies);
             Assert.True(Eventually(() => site.Query("SELECT * FROM IdP_UserLogin l JOIN IdP_User u ON u.Id = l.UserId WHERE u.Id = @p0 AND u.LastLogin IS NOT NULL", user.UserId).Rows.Count == 1));
+            Assert.Equal("/sites", Location(await Post(site.Client(), "/login", "email", user.Email, "password", Password, "returnUrl", "http://evil.example.test/")));
         }
 
         [Fact]
@@ -64,6 +65,8 @@ namespace IdentityProvider.Tests
             var response = await ClientSignIn(client, url, user.Email, clientId.ToString(), "");
             Assert.Equal("/user/profile", Location(response));
             Assert.Contains(".AspNet.Cookies=", Cookies(response));
+            Assert.Equal("/user/profile", Location(await client.GetAsync("/authorization/login?returnUrl=%2Fx")));
+            Assert.Equal("/user/profile", Location(await ClientSignIn(site.Client(), url, user.Email, clientId.ToString(), "http://evil.example.test/")));
         }
 
         [Fact]
@@ -92,7 +95,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task SignOutRedirectsAsTheCallerAsks()
         {
-            site.AddUser("j7-more@t.test", Password);
+            site.AddTenant("http://other.example.test", "s", site.AddUser("j7-more@t.test", Password).UserId);
             var client = site.Client();
             await site.SignIn(client, "j7-more@t.test", Password);
             Assert.Equal("http://other.example.test/page", await Referred(client, "/accounts/logout", "http://other.example.test/page?x=1"));
@@ -100,6 +103,7 @@ namespace IdentityProvider.Tests
             await site.SignIn(client, "j7-more@t.test", Password);
             var bye = await client.GetAsync("/authorization/logout?returnUrl=" + Uri.EscapeDataString("http://other.example.test/bye"));
             Assert.Equal("http://other.example.test/bye", Location(bye));
+            Assert.Contains("<h1>Bad Request</h1>", await client.GetStringAsync("/authorization/logout?returnUrl=" + Uri.EscapeDataString("http://evil.example.test/bye")));
             Assert.Contains("<h1>Bad Request</h1>", await client.GetStringAsync("/authorization/logout"));
             var oauth = await client.GetAsync("/oauth/logout?redirect_uri=" + Uri.EscapeDataString("http://other.example.test/bye"));
             Assert.Equal("/authorization/logout?returnUrl=http%3A%2F%2Fother.example.test%2Fbye", Location(oauth));
@@ -146,7 +150,7 @@ namespace IdentityProvider.Tests
             await Post(client, "/accounts/recover", "email", user.Email);
             var form = await client.GetStringAsync((await client.GetAsync(MailedLink(user.Email, "change-password"))).Headers.Location);
             var code = Regex.Match(form, "name=\"recoveryCode\" value=\"([^\"]+)\"").Groups[1].Value;
-            var updated = await Post(client, "/accounts/updatepassword", "userId", user.UserId.ToString(), "recoveryCode", code, "token", "", "returnUrl", "", "password", "Changed#456");
+            var updated = await Post(client, "/accounts/updatepassword", "userId", user.UserId.ToString(), "recoveryCode", code, "token", "", "returnUrl", "http://evil.example.test/", "password", "Changed#456");
             Assert.Equal("/login", Location(updated));
             Assert.True(await SignsIn(user.Email, "Changed#456"));
             Assert.Contains("Invalid password.", await (await site.SignIn(site.Client(), user.Email, Password)).Content.ReadAsStringAsync());
@@ -198,6 +202,11 @@ namespace IdentityProvider.Tests
             Assert.Matches("\\.ASPXAUTH=[^;]+;", Cookies(response));
             Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT TenantStatus FROM IdP_TenantInfo WHERE Id = @p0", clientId)));
             Assert.True(Convert.ToBoolean(Scalar("SELECT IsActive FROM IdP_User WHERE Id = @p0", user.UserId)));
+
+            // A return address that is not a client site's: the owner goes to the profile page instead.
+            Exec("UPDATE IdP_TenantInfo SET TenantStatus = 0 WHERE Id = @p0", clientId);
+            var foreign = MailedLink(user.Email, "accounts/activate").Replace(Uri.EscapeDataString("http://j10b.example.test/welcome"), Uri.EscapeDataString("http://evil.example.test/"));
+            Assert.Equal("/user/profile", Location(await site.Client().GetAsync(foreign)));
         }
 
         [Fact]
@@ -228,7 +237,10 @@ namespace IdentityProvider.Tests
             Assert.Equal("{\"isActive\":false}", await Text(client, "/accounts/validateemail", "email", "j10-nobody@t.test"));
 
             Assert.Equal("Failure", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", ""));
-            Assert.Equal("True", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", "Saved#111"));
+            Assert.Equal("Failure", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", "Saved#111"));
+            await Post(client, "/accounts/recover", "email", user.Email, "form-submit", "true");
+            var token = Regex.Match(MailedLink(user.Email, "accounts/activate"), "token=([^&]+)").Groups[1].Value;
+            Assert.Equal("True", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", "Saved#111", "token", token));
             Assert.True(await SignsIn(user.Email, "Saved#111"));
         }
 

@@ -80,6 +80,7 @@ namespace IdentityProvider.Tests
             var again = await client.GetAsync("/login?ReturnUrl=%2fuser%2fprofile");
             Assert.Equal(HttpStatusCode.Redirect, again.StatusCode);
             Assert.Equal("/user/profile", again.Headers.Location.ToString());
+            Assert.Equal("/manage/homepage", (await client.GetAsync("/login?ReturnUrl=http%3a%2f%2fevil.example.test%2f")).Headers.Location.ToString());
         }
 
         [Theory]

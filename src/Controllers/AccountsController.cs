@@ -445,7 +445,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             if (HttpContext.User.Identity.IsAuthenticated)
             {
                 GlobalAppSettings.SetTimeZone(default(System.Guid));
-                if (Request["returnUrl"] != null)
+                if (Request["returnUrl"] != null && IsAllowedReturnUrl(Request["returnUrl"]))
                 {
                     return new RedirectResult(Request["returnUrl"]);
                 }
@@ -459,7 +459,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             {
                 TempData["User"] = "[[[Password has been changed successfully.]]]";
             }
-            ViewBag.ReturnURL = Request["returnUrl"] ?? (HttpContext.Response.Cookies["mobile_cookie"] != null ? HttpContext.Response.Cookies["mobile_cookie"].Value : string.Empty);
+            ViewBag.ReturnURL = Request["returnUrl"] ?? (HttpContext.Request.Cookies["mobile_cookie"] != null ? HttpContext.Request.Cookies["mobile_cookie"].Value : string.Empty);
             ViewBag.PostAction = Url.Action("login", "Accounts");
             ViewBag.ExternalLoginController = "Accounts";
             ViewBag.LoginLogo = GlobalAppSettings.SystemSettings.LoginLogo;
@@ -524,7 +524,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         var user = _userManagement.FindUserByEmail(email);
                         _accountModel.SetLoginCookies(user, (remember != null ? remember.ToLower().Trim() == "true" : false), DirectoryType.Local, ipAddress, Request.Url.GetLeftPart(UriPartial.Authority));
                         _accountModel.SetLanguageCookie(user);
-                        if (string.IsNullOrWhiteSpace(returnUrl) || returnUrl == Url.Content("~/"))
+                        if (string.IsNullOrWhiteSpace(returnUrl) || returnUrl == Url.Content("~/") || !IsAllowedReturnUrl(returnUrl))
                         {
                             returnUrl = Url.Action("Index", "Home");
                         }
@@ -589,7 +589,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public ActionResult LoginCallbackAzureADFS(string provider, string returnUrl)
         {
             var ipAddress = Request.UserHostAddress;
-            returnUrl = returnUrl ?? string.Empty;
+            returnUrl = returnUrl != null && IsAllowedReturnUrl(returnUrl) ? returnUrl : string.Empty;
 
             var ctx = Request.GetOwinContext();
             var info = ctx.Authentication.AuthenticateAsync("ExternalCookie").Result;
@@ -787,7 +787,9 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 {
                     Guid userId = Guid.Parse(Request["UserId"]);
                     string password = Request["Password"];
-                    bool Activate = _userManagement.ActivateUser(userId, password);
+                    User user = _userManagement.FindUserByUserId(userId);
+                    string activationCode = _accountModel.UnprotectJwtToken(Request["token"]).ActivationCode;
+                    bool Activate = !string.IsNullOrEmpty(activationCode) && user.ActivationCode == activationCode && !user.IsActivated && _userManagement.ActivateUser(userId, password);
                     return Activate.ToString();
                 }
                 else
@@ -874,7 +876,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             _accountModel.ActivateUserInTenants(user.Email, updatedTime);
                         }
                         string returnUrl = Request["returnUrl"];
-                        if (!string.IsNullOrWhiteSpace(returnUrl))
+                        if (!string.IsNullOrWhiteSpace(returnUrl) && IsAllowedReturnUrl(returnUrl))
                         {
                             return Redirect(returnUrl);
                         }
@@ -933,7 +935,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         _accountModel.SetLoginCookies(user, false, user.DirectoryTypeId, Request.UserHostAddress, Request.Url.GetLeftPart(UriPartial.Authority));
                         _accountModel.SetLanguageCookie(user);
                         var returnUrlQuery = Request["returnUrl"];
-                        if (Request["returnUrl"] != null)
+                        if (Request["returnUrl"] != null && IsAllowedReturnUrl(Request["returnUrl"]))
                         {
                             if (!string.IsNullOrEmpty(jwtUnprotectResult.TokenKey))
                             {
@@ -968,7 +970,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             if (_userManagement.ActivateUser(activatedUser.UserId, "NaN"))
                             {
                                 _accountModel.ActivateUserInTenants(activatedUser.Email, DateTime.UtcNow);
-                                if (!string.IsNullOrWhiteSpace(returnUrl))
+                                if (!string.IsNullOrWhiteSpace(returnUrl) && IsAllowedReturnUrl(returnUrl))
                                 {
                                     return Redirect(returnUrl);
                                 }
@@ -1388,7 +1390,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             LogExtension.LogInfo(string.Empty, "Login called back from OIDC successfully", System.Reflection.MethodBase.GetCurrentMethod());
             var ipAddress = Request.UserHostAddress;
-            returnUrl = !string.IsNullOrWhiteSpace(returnUrl) ? returnUrl : Url.Content("~/");
+            returnUrl = !string.IsNullOrWhiteSpace(returnUrl) && IsAllowedReturnUrl(returnUrl) ? returnUrl : Url.Content("~/");
             var ctx = Request.GetOwinContext();
             LogExtension.LogInfo(string.Empty, "Retrieving user claims from cookies", System.Reflection.MethodBase.GetCurrentMethod());
 
@@ -1579,7 +1581,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             LogExtension.LogInfo(string.Empty, "Login called back from OAuth successfully", System.Reflection.MethodBase.GetCurrentMethod());
             var ipAddress = Request.UserHostAddress;
-            returnUrl = !string.IsNullOrWhiteSpace(returnUrl) ? returnUrl : Url.Content("~/");
+            returnUrl = !string.IsNullOrWhiteSpace(returnUrl) && IsAllowedReturnUrl(returnUrl) ? returnUrl : Url.Content("~/");
             var ctx = Request.GetOwinContext();
             LogExtension.LogInfo(string.Empty, "Retrieving user claims from cookies", System.Reflection.MethodBase.GetCurrentMethod());
 
@@ -1674,7 +1676,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             var authProviderLocation = (AuthProviderLocation)Enum.Parse(typeof(AuthProviderLocation), info.Properties.Dictionary["AuthProviderLocation"]);
                             _accountModel.AddOpenIdUserinTenant(tenantId, user, authProviderLocation);
                         }
-                        _accountModel.SetLoginCookies(user, info.Properties.IsPersistent, DirectoryType.OpenIdConnect, ipAddress, Request.Url.GetLeftPart(UriPartial.Authority));
+                        _accountModel.SetLoginCookies(user, info.Properties.IsPersistent, DirectoryType.OAuth, ipAddress, Request.Url.GetLeftPart(UriPartial.Authority));
                         _accountModel.SetLanguageCookie(user);
                         if (string.IsNullOrWhiteSpace(returnUrl) || returnUrl == Url.Content("~/"))
                         {
@@ -1739,8 +1741,8 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 if (HttpContext.User.Identity.IsAuthenticated) 
                 {
                     string languageTag = (!string.IsNullOrWhiteSpace(GlobalAppSettings.SystemSettings.Language)) ? GlobalAppSettings.SystemSettings.Language : LocalizedApplication.Current.DefaultLanguage;
-                    var systemLanguageTag = (Request.Cookies["i18n.systemlangtag"] != null && !string.IsNullOrWhiteSpace(Request.Cookies["i18n.systemlangtag"].ToString())) ? i18n.LanguageTag.GetCachedInstance(Request.Cookies["i18n.systemlangtag"].Value) : i18n.LanguageTag.GetCachedInstance(languageTag);
-                    i18nLanguageTag = (Request.Cookies["i18n.userlangtag"] != null && !string.IsNullOrWhiteSpace(Request.Cookies["i18n.userlangtag"].ToString()))
+                    var systemLanguageTag = (Request.Cookies["i18n.systemlangtag"] != null && !string.IsNullOrWhiteSpace(Request.Cookies["i18n.systemlangtag"].Value)) ? i18n.LanguageTag.GetCachedInstance(Request.Cookies["i18n.systemlangtag"].Value) : i18n.LanguageTag.GetCachedInstance(languageTag);
+                    i18nLanguageTag = (Request.Cookies["i18n.userlangtag"] != null && !string.IsNullOrWhiteSpace(Request.Cookies["i18n.userlangtag"].Value))
                         ? i18n.LanguageTag.GetCachedInstance(Request.Cookies["i18n.userlangtag"].Value)
                         : systemLanguageTag;
                 }

@@ -139,7 +139,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     }
                     else
                     {
-                        return new RedirectResult(HttpContext.Session["returnUrl"].ToString());
+                        return new RedirectResult(HttpContext.Session["returnUrl"]?.ToString() ?? Url.Action("Profilepage", "user"));
                     }
                 }
                 else
@@ -161,7 +161,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 if (TempData["ReturnUrl"] != null)
                 {
                     ViewBag.ReturnURL = TempData["ReturnUrl"] ??
-                                          (HttpContext.Response.Cookies["mobile_cookie"] == null ? string.Empty : HttpContext.Response.Cookies["mobile_cookie"].Value);
+                                          (HttpContext.Request.Cookies["mobile_cookie"] == null ? string.Empty : HttpContext.Request.Cookies["mobile_cookie"].Value);
                     HttpContext.Session["returnUrl"] = TempData["ReturnUrl"];
                 }
                 else
@@ -272,7 +272,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         _accountModel.SetLoginCookies(user, isPersistent, Base.DataClasses.DirectoryType.Local, ipAddress, null, clientId.ToString());
                         _accountModel.SetLanguageCookie(user);
 
-                        if (String.IsNullOrWhiteSpace((returnUrl)) || returnUrl == Url.Content("~/"))
+                        if (String.IsNullOrWhiteSpace((returnUrl)) || returnUrl == Url.Content("~/") || !IsAllowedReturnUrl(returnUrl))
                         {
                             if (_globalAppSettings.IsAdmin(user.UserId))
                                 returnUrl = Url.Action("index", "UserManagement");
@@ -371,6 +371,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             string ipAddress = Request.UserHostAddress;
 
             returnUrl = (returnUrl != null) ? (((Session["returnUrl"] != null)) ? Session["returnUrl"].ToString() : returnUrl) : string.Empty;
+            returnUrl = IsAllowedReturnUrl(returnUrl) ? returnUrl : Url.Content("~/");
 
             // Used for signin by using context.Authentication.SignIn(claim)   
             IOwinContext context = Request.GetOwinContext();
@@ -436,7 +437,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             try
             {
-                if (!string.IsNullOrEmpty(returnUrl))
+                if (!string.IsNullOrEmpty(returnUrl) && IsAllowedReturnUrl(returnUrl))
                 {
                     if (Request.IsAuthenticated)
                     {
@@ -482,7 +483,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     }
                 }
                 Syncfusion.Server.Base.Logger.LogExtension.LogInfo(string.Empty,
-                    "ReturnUrl is empty", System.Reflection.MethodInfo.GetCurrentMethod(),
+                    "ReturnUrl is empty or not allowed", System.Reflection.MethodInfo.GetCurrentMethod(),
                     " RedirectUri - " + returnUrl);
 
                 ViewBag.Response = "[[[Bad Request]]]";

@@ -23,7 +23,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public FileResult ContentRedirection()
         {
             string contentUrl = Url.Content("~/");
-            string path = GlobalAppSettings.SystemSettings.StorageType == StorageType.AzureBlob ? HttpContext.Request.Url.AbsolutePath : HttpContext.Request.Url.AbsolutePath.TrimStart(contentUrl.ToCharArray()).Replace("/", "\\");
+            string path = GlobalAppSettings.SystemSettings.StorageType == StorageType.AzureBlob ? HttpContext.Request.Url.AbsolutePath : HttpContext.Request.Url.AbsolutePath.Substring(contentUrl.Length).Replace("/", "\\");
             string contentType = "image/png";
 
             string extension = Path.GetExtension(HttpContext.Request.CurrentExecutionFilePath);
