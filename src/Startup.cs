@@ -101,8 +101,8 @@ namespace Syncfusion.Server.IdentityProvider
                 
                 string redirectUri = new Uri(context.RedirectUri).GetLeftPart(UriPartial.Authority);
 
-                List<string> urlList = CloudAppConfig.IsSelfHosted ? new List<string>() : new AccountModel().GetUrlList(CloudAppConfig.InternalAppDomains);
-                if (clientId == Guid.Parse(CloudAppConfig.InternalAppClientId) && (CloudAppConfig.IsSelfHosted || urlList.Contains(redirectUri.TrimEnd('/'))))
+                List<string> urlList = new AccountModel().GetUrlList(CloudAppConfig.InternalAppDomains);
+                if (clientId == Guid.Parse(CloudAppConfig.InternalAppClientId) && urlList.Contains(redirectUri.TrimEnd('/')))
                 {
                     context.Validated();
                 }
@@ -146,14 +146,14 @@ namespace Syncfusion.Server.IdentityProvider
             {
                 if (context.TryGetBasicCredentials(out string clientID, out string clientSecret) || context.TryGetFormCredentials(out clientID, out clientSecret))
                 {
-                    if (clientID == CloudAppConfig.InternalAppClientId)
+                    if (clientID == CloudAppConfig.InternalAppClientId && clientSecret == CloudAppConfig.InternalAppClientSecret)
                     {
                         context.Validated();
                     }
                     else
                     {
                         TenantInfo tenant = new TenantInformationManagement().GetTenantDetails(Guid.Parse(clientID));
-                        if (tenant.ClientSecret != null && clientSecret == tenant.ClientSecret)
+                        if (tenant?.ClientSecret != null && clientSecret == tenant.ClientSecret)
                         {
                             context.Validated();
                             LogExtension.LogInfo(string.Empty, "Validated Authentication for Client: " + clientID, MethodBase.GetCurrentMethod(), CustomErrorCodes.IOP_683);
@@ -190,7 +190,12 @@ namespace Syncfusion.Server.IdentityProvider
                 {
                     { DB_OAuthToken.Token, context.Token }, { DB_OAuthToken.Ticket, context.SerializeTicket() }, { DB_OAuthToken.ModifiedDate, DateTime.UtcNow }
                 };
-                GlobalAppSettings.DataProvider.ExecuteNonQuery(GlobalAppSettings.QueryBuilder.AddToTable(DB_OAuthToken.DB_TableName, columnValue));
+                if (!GlobalAppSettings.DataProvider.ExecuteNonQuery(GlobalAppSettings.QueryBuilder.AddToTable(DB_OAuthToken.DB_TableName, columnValue)).Status)
+                {
+                    // A code that was not stored could never be redeemed: the client gets an error instead.
+                    context.SetToken(string.Empty);
+                    return;
+                }
                 LogExtension.LogInfo(string.Empty, "Created Token and Added in DB", MethodBase.GetCurrentMethod(), CustomErrorCodes.IOP_687);
             }
             catch (Exception ex)

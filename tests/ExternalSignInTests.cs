@@ -85,13 +85,15 @@ namespace IdentityProvider.Tests
         public async Task SynchronizationDeletesMissingUsersAndFlagsBadEmails()
         {
             var admin = await Admin();
-            var entries = new[] { DirectoryUser(), DirectoryUser(), DirectoryUser() };
+            var entries = new[] { DirectoryUser(), DirectoryUser(), DirectoryUser(), DirectoryUser() };
             await admin.GetAsync("/accounts/importaduser");
             ((JArray)site.StandIn["directory"]).Remove(entries[0]);
+            entries[3]["userPrincipalName"] = "";
+            entries[3]["mail"] = null;
             entries[1]["userPrincipalName"] = "has space@azure.test";
             entries[2]["userPrincipalName"] = site.AddUser(Guid.NewGuid() + "@local.test", "Pass-word1").Email;
             site.SaveStandIn();
-            var result = await Synchronize(admin, entries);
+            var result = await Synchronize(admin, entries[3], entries[0], entries[1], entries[2]);
             Assert.Contains("1 user(s) are deleted.", (string)result["Message"]);
             Assert.Equal(true, site.Query("SELECT IsDeleted FROM IdP_User WHERE ExternalProviderId = @p0", (string)entries[0]["objectId"]).Rows[0][0]);
             var flagged = result["UsersList"].Where(u => (bool)u["IsDuplicated"]).ToDictionary(u => (string)u["ActiveDirectoryUserId"], u => (string)u["DisplayMessage"]);

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -20,6 +21,7 @@ namespace IdentityProvider.Tests
     {
         private const string Password = "Secret#123";
         private const string InternalClientId = "9b2e4c61-5a3f-4d8e-a1b7-6c0f2d9e8a45";
+        private const string InternalClientSecret = "local-internal-app-secret";
         private readonly SiteFixture site;
 
         public OAuthServerTests(SiteFixture site)
@@ -72,7 +74,7 @@ namespace IdentityProvider.Tests
             site.Db.ExecuteNonQuery(new SqlQuery("UPDATE IdP_Tenant SET CustomDomain = 'https://sso.custom.test' WHERE DNS = 'http://tenant2.example.test'"));
             Code(await client.GetAsync(Authorize(clientId.ToString(), "https://sso.custom.test/cb")), "https://sso.custom.test/cb");
 
-            // Internal client: the internal app domains only (not self-hosted here).
+            // Internal client: the internal app domains only.
             Code(await client.GetAsync(Authorize(InternalClientId, "http://127.0.0.1:5081/cb")), "http://127.0.0.1:5081/cb");
             foreach (var url in new[]
             {
@@ -89,6 +91,29 @@ namespace IdentityProvider.Tests
         }
 
         [Fact]
+        public async Task SelfHostedInternalClientGetsCodesOnlyAtTheInternalAppDomains()
+        {
+            var user = site.AddUser("oauth-selfhosted@example.test", Password);
+            var clientId = site.AddTenant("http://tenant6.example.test", "s3cret", user.UserId, user.UserId);
+            var config = Path.Combine(site.SiteDir, "Web.config");
+            var original = File.ReadAllText(config);
+            File.WriteAllText(config, original.Replace("<add key=\"IsSelfHosted\" value=\"false\" />", "<add key=\"IsSelfHosted\" value=\"true\" />"));
+            try
+            {
+                await Task.Delay(3000);
+                var client = site.Client();
+                Code(await SignedInAuthorize(client, user.Email, clientId, "http://tenant6.example.test/cb"), "http://tenant6.example.test/cb");
+                Code(await client.GetAsync(Authorize(InternalClientId, "http://127.0.0.1:5081/cb")), "http://127.0.0.1:5081/cb");
+                Assert.Equal(HttpStatusCode.BadRequest, (await client.GetAsync(Authorize(InternalClientId, "http://tenant6.example.test/cb"))).StatusCode);
+            }
+            finally
+            {
+                File.WriteAllText(config, original);
+                await Task.Delay(3000);
+            }
+        }
+
+        [Fact]
         public async Task TokenEndpointRefusesBadClientsAndForeignCodes()
         {
             var user = site.AddUser("oauth-client@example.test", Password);
@@ -101,11 +126,12 @@ namespace IdentityProvider.Tests
             Assert.Equal("invalid_client", await Error(await Token(Basic(clientId, "wrong"), exchange)));
             Assert.Equal("invalid_client", await Error(await Token(null, Form("grant_type", "authorization_code", "code", code, "client_id", clientId.ToString(), "client_secret", "wrong"))));
             Assert.Equal("invalid_client", await Error(await Token(null, exchange)));
-            Assert.Equal("server_error", await Error(await Token(Basic(Guid.NewGuid(), "s3cret"), exchange)));
+            Assert.Equal("invalid_client", await Error(await Token(Basic(Guid.NewGuid(), "s3cret"), exchange)));
             Assert.Equal("unsupported_grant_type", await Error(await Token(Basic(clientId, "s3cret"), Form("grant_type", "password"))));
 
-            // The internal client passes without a secret check; a code of another client is no grant.
-            Assert.Equal("invalid_grant", await Error(await Token(Basic(Guid.Parse(InternalClientId), "any"), Form("grant_type", "authorization_code", "code", "none", "redirect_uri", "x"))));
+            // The internal client passes with its own secret only; a code of another client is no grant.
+            Assert.Equal("invalid_client", await Error(await Token(Basic(Guid.Parse(InternalClientId), "any"), Form("grant_type", "authorization_code", "code", "none", "redirect_uri", "x"))));
+            Assert.Equal("invalid_grant", await Error(await Token(Basic(Guid.Parse(InternalClientId), InternalClientSecret), Form("grant_type", "authorization_code", "code", "none", "redirect_uri", "x"))));
             Assert.Equal("invalid_grant", await Error(await Token(Basic(otherId, "other"), exchange)));
         }
 

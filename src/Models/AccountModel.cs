@@ -331,7 +331,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
                     {
                         urlList.Add(url.Substring(0, i));
                         url = url.Remove(0, url.Substring(0, i + 1).Length);
-                        i = 0;
+                        i = -1;
                     }
                 }
                 else

@@ -260,7 +260,7 @@ namespace Microsoft.Owin.Security.OAuth
             var create = new AuthenticationTokenCreateContext(Context, Options.AuthorizationCodeFormat, new AuthenticationTicket(signIn.Identity, properties));
             Options.AuthorizationCodeProvider.Create(create);
             string key = string.IsNullOrEmpty(create.Token) ? "error" : "code";
-            Response.Redirect(WebUtilities.AddQueryString(_client.RedirectUri, new Dictionary<string, string> { { key, create.Token ?? "unsupported_response_type" }, { "state", _state } }));
+            Response.Redirect(WebUtilities.AddQueryString(_client.RedirectUri, new Dictionary<string, string> { { key, string.IsNullOrEmpty(create.Token) ? "unsupported_response_type" : create.Token }, { "state", _state } }));
             return Task.FromResult(0);
         }
 

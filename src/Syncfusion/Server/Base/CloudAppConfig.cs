@@ -12,6 +12,8 @@ namespace Syncfusion.Server.Base
 
         public static string InternalAppClientId => Get(nameof(InternalAppClientId));
 
+        public static string InternalAppClientSecret => Get(nameof(InternalAppClientSecret));
+
         public static string InternalAppDomains => Get(nameof(InternalAppDomains));
 
         public static bool IsSelfHosted => string.Equals(Get(nameof(IsSelfHosted)), "true", StringComparison.OrdinalIgnoreCase);

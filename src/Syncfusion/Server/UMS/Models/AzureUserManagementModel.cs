@@ -17,7 +17,6 @@ namespace Syncfusion.Server.UMS.Models
     public class AzureUserManagementModel
     {
         private readonly ISecurityFunctions _securityFunctions = new SecurityFunctions(string.Empty);
-        private static bool outputValue;
 
         public static EntityData<ActiveDirectoryUserImport> GetAzureActiveDirectoryUserList()
         {
@@ -35,7 +34,7 @@ namespace Syncfusion.Server.UMS.Models
                     LastName = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.LastName),
                     FullName = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.DisplayName),
                     EmailId = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.Email),
-                    Status = bool.TryParse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString(), out outputValue) ? outputValue ? UserStatus.Active : UserStatus.Inactive : int.Parse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString()) == 1 ? UserStatus.Active : UserStatus.Inactive,
+                    Status = bool.TryParse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString(), out bool outputValue) ? outputValue ? UserStatus.Active : UserStatus.Inactive : int.Parse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString()) == 1 ? UserStatus.Active : UserStatus.Inactive,
                     ActiveDirectoryUserId = Guid.Parse(row.Field<object>("ActiveDirectoryUserId").ToString()),
                 }).ToList();
                 return new EntityData<ActiveDirectoryUserImport>
@@ -97,12 +96,12 @@ namespace Syncfusion.Server.UMS.Models
                                 // Despite its name, this is true when the email is free to use:
                                 // either no local user has it, or the only match is this same
                                 // user. A blank email also counts as free.
-                                var emailExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId)) ? (restUsers.Find(s => s.Email.ToLower() == adUserDetails.EmailId.ToLower()) == null) || (restUsers.Find(s => s.Email.ToLower() == adUserDetails.EmailId.ToLower() && s.UserId == user.UserId) != null) : true;
+                                var emailExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId)) ? (restUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower()) == null) || (restUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower() && s.UserId == user.UserId) != null) : true;
                                 bool invalidEmail = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId) && (((adUserDetails.EmailId.Contains(" ") || !new UserManagement().IsValidEmail(adUserDetails.EmailId)))));
                                 // Catches two users in this same batch that resolve to the same
                                 // email, compared case-insensitively against the users already
                                 // processed.
-                                bool duplicateUserExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId) && (adUsersDetails.Find(s => s.EmailId.ToLower() == adUserDetails.EmailId.ToLower())) != null);
+                                bool duplicateUserExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId) && (adUsersDetails.Find(s => s.EmailId?.ToLower() == adUserDetails.EmailId.ToLower())) != null);
                                 if (invalidEmail || !emailExists || duplicateUserExists)
                                 {
                                     string errorMessage = string.Empty;
