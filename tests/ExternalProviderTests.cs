@@ -14,7 +14,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J12 OpenID Connect and J13 OAuth 2 sign-in (global and per tenant), the stand-in playing the provider and the tenant API.</summary>
+    /// <summary>OpenID Connect and OAuth 2 sign-in (global and per tenant), the stand-in playing the provider and the tenant API.</summary>
     [Collection("site")]
     public class ExternalProviderTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J1's refresh call, J11 Azure AD sign-in, J24 Azure AD directory; the stand-in plays the outside servers.</summary>
+    /// <summary>Startup's settings refresh call, Azure AD sign-in, Azure AD directory import and synchronization; the stand-in plays the outside servers.</summary>
     [Collection("site")]
     public class ExternalSignInTests
     {

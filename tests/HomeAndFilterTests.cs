@@ -20,7 +20,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J19 home, J22 cookie consent, embed and language, J23 app domain unload, J25 filters and routes.</summary>
+    /// <summary>Home, cookie consent, embed and language, app domain unload, filters and routes.</summary>
     [Collection("site")]
     public class HomeAndFilterTests : IDisposable
     {

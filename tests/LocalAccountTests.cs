@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J4 local sign-in, J5 sign-in for a client site, J7 sign-out, J8 forgot password, J9 reset password, J10 account activation.</summary>
+    /// <summary>Local sign-in, sign-in for a client site, sign-out, forgot password, reset password, account activation.</summary>
     [Collection("site")]
     public class LocalAccountTests
     {
@@ -29,7 +29,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task SignInSetsCookiesAndRecordsTheLogin()
         {
-            var user = site.AddUser("j4@t.test", Password);
+            var user = site.AddUser("signin-cookies@t.test", Password);
             var response = await Post(site.Client(), "/login", "email", user.Email, "password", Password, "remember", "false", "returnUrl", "/user/profile");
             Assert.Equal("/user/profile", Location(response));
             var cookies = Cookies(response);
@@ -43,25 +43,25 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task RefusedSignInsShowTheirMessage()
         {
-            site.AddUser("j4-inactive@t.test", Password, isActive: false);
-            Exec("UPDATE IdP_User SET IsDeleted = 1 WHERE Id = @p0", site.AddUser("j4-deleted@t.test", Password).UserId);
-            site.AddUser("j4-wrong@t.test", Password);
+            site.AddUser("signin-refused-inactive@t.test", Password, isActive: false);
+            Exec("UPDATE IdP_User SET IsDeleted = 1 WHERE Id = @p0", site.AddUser("signin-refused-deleted@t.test", Password).UserId);
+            site.AddUser("signin-refused-wrong@t.test", Password);
             foreach (var (email, password, message) in new[] { ("wrong", "x", "Invalid password."), ("nobody", Password, "Invalid email address."), ("inactive", Password, "Invalid user."), ("deleted", Password, "Deleted user.") })
             {
-                Assert.Contains("<span class=\"error\">" + message + "</span>", await Text(site.Client(), "/login", "email", "j4-" + email + "@t.test", "password", password));
+                Assert.Contains("<span class=\"error\">" + message + "</span>", await Text(site.Client(), "/login", "email", "signin-refused-" + email + "@t.test", "password", password));
             }
 
-            Assert.Contains("<h1>Sign in</h1>", await Text(site.Client(), "/login", "email", "j4-wrong@t.test"));
+            Assert.Contains("<h1>Sign in</h1>", await Text(site.Client(), "/login", "email", "signin-refused-wrong@t.test"));
         }
 
         [Fact]
         public async Task ClientSiteSignInShowsItsLogoAndSetsTheCookiesIdentity()
         {
-            var user = site.AddUser("j5@t.test", Password);
-            var clientId = site.AddTenant("http://j5.example.test", "s", user.UserId, user.UserId);
+            var user = site.AddUser("client-signin@t.test", Password);
+            var clientId = site.AddTenant("http://client-signin.example.test", "s", user.UserId, user.UserId);
             var client = site.Client();
-            var url = "/authorization/login?client_id=" + clientId + "&redirect_uri=" + Uri.EscapeDataString("http://j5.example.test/cb");
-            Assert.Contains("<img src=\"http://j5.example.test/site//get-client-logo\"", await client.GetStringAsync(url));
+            var url = "/authorization/login?client_id=" + clientId + "&redirect_uri=" + Uri.EscapeDataString("http://client-signin.example.test/cb");
+            Assert.Contains("<img src=\"http://client-signin.example.test/site//get-client-logo\"", await client.GetStringAsync(url));
             var response = await ClientSignIn(client, url, user.Email, clientId.ToString(), "");
             Assert.Equal("/user/profile", Location(response));
             Assert.Contains(".AspNet.Cookies=", Cookies(response));
@@ -72,20 +72,20 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task UserWithoutAccessToTheClientIsDeniedButNotForTheInternalClient()
         {
-            var email = site.AddUser("j5-outsider@t.test", Password).Email;
-            var clientId = site.AddTenant("http://j5b.example.test", "s").ToString();
+            var email = site.AddUser("client-outsider@t.test", Password).Email;
+            var clientId = site.AddTenant("http://client-no-access.example.test", "s").ToString();
             var denied = await (await ClientSignIn(site.Client(), "/authorization/login?client_id=" + clientId, email, clientId, "/x")).Content.ReadAsStringAsync();
             Assert.Contains("<h1>Access denied</h1>", denied);
-            Assert.Contains("does not have access to http://j5b.example.test", denied);
+            Assert.Contains("does not have access to http://client-no-access.example.test", denied);
             Assert.Equal("/x", Location(await ClientSignIn(site.Client(), "/authorization/login?client_id=" + InternalClientId, email, InternalClientId, "/x")));
         }
 
         [Fact]
         public async Task SignOutClearsTheCookiesAndReturnsToLogin()
         {
-            site.AddUser("j7@t.test", Password);
+            site.AddUser("signout@t.test", Password);
             var client = site.Client();
-            await site.SignIn(client, "j7@t.test", Password);
+            await site.SignIn(client, "signout@t.test", Password);
             var response = await client.GetAsync("/accounts/logout");
             Assert.Equal("/login", Location(response));
             Assert.All(new[] { ".ASPXAUTH=;", ".AspNet.Cookies=;", "user_session=;" }, name => Assert.Contains(name, Cookies(response)));
@@ -95,12 +95,12 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task SignOutRedirectsAsTheCallerAsks()
         {
-            site.AddTenant("http://other.example.test", "s", site.AddUser("j7-more@t.test", Password).UserId);
+            site.AddTenant("http://other.example.test", "s", site.AddUser("signout-redirect@t.test", Password).UserId);
             var client = site.Client();
-            await site.SignIn(client, "j7-more@t.test", Password);
+            await site.SignIn(client, "signout-redirect@t.test", Password);
             Assert.Equal("http://other.example.test/page", await Referred(client, "/accounts/logout", "http://other.example.test/page?x=1"));
 
-            await site.SignIn(client, "j7-more@t.test", Password);
+            await site.SignIn(client, "signout-redirect@t.test", Password);
             var bye = await client.GetAsync("/authorization/logout?returnUrl=" + Uri.EscapeDataString("http://other.example.test/bye"));
             Assert.Equal("http://other.example.test/bye", Location(bye));
             Assert.Contains("<h1>Bad Request</h1>", await client.GetStringAsync("/authorization/logout?returnUrl=" + Uri.EscapeDataString("http://evil.example.test/bye")));
@@ -116,7 +116,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ForgotPasswordStoresAndMailsAResetCode()
         {
-            var user = site.AddUser("j8@t.test", Password);
+            var user = site.AddUser("forgot-local@t.test", Password);
             var client = site.Client();
             Assert.Contains("<h1>Forgot password</h1>", await client.GetStringAsync("/accounts/recover"));
             Assert.Contains("<h1>Check your email</h1>", await Text(client, "/accounts/recover", "email", user.Email));
@@ -128,11 +128,11 @@ namespace IdentityProvider.Tests
         public async Task ForgotPasswordAnswersOtherAccountsAndResends()
         {
             var client = site.Client();
-            var azure = site.AddUser("j8-azure@t.test", Password);
-            var windows = site.AddUser("j8-windows@t.test", Password);
+            var azure = site.AddUser("forgot-azure@t.test", Password);
+            var windows = site.AddUser("forgot-windows@t.test", Password);
             Exec("UPDATE IdP_User SET DirectoryTypeId = 2 WHERE Id = @p0", azure.UserId);
             Exec("UPDATE IdP_User SET DirectoryTypeId = 3 WHERE Id = @p0", windows.UserId);
-            Assert.Contains("Unable to find your account", await Text(client, "/accounts/recover", "email", "j8-nobody@t.test"));
+            Assert.Contains("Unable to find your account", await Text(client, "/accounts/recover", "email", "forgot-nobody@t.test"));
             Assert.Contains("Azure AD account password", await Text(client, "/accounts/recover", "email", azure.Email));
             Assert.Contains("Windows AD account password", await Text(client, "/accounts/recover", "email", windows.Email));
             Assert.DoesNotContain("class=\"error\"", await Text(client, "/accounts/recover", "email", ""));
@@ -145,7 +145,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task MailedResetLinkSetsTheNewPassword()
         {
-            var user = site.AddUser("j9@t.test", Password);
+            var user = site.AddUser("reset-link@t.test", Password);
             var client = site.Client();
             await Post(client, "/accounts/recover", "email", user.Email);
             var form = await client.GetStringAsync((await client.GetAsync(MailedLink(user.Email, "change-password"))).Headers.Location);
@@ -159,7 +159,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ExpiredInvalidAndWrongResetCodesAreRefused()
         {
-            var user = site.AddUser("j9-bad@t.test", Password);
+            var user = site.AddUser("reset-refused@t.test", Password);
             var client = site.Client();
             Exec("UPDATE IdP_User SET ResetPasswordCode = 'old', ActivationExpirationDate = @p0 WHERE Id = @p1", DateTime.UtcNow.AddHours(-1), user.UserId);
             Assert.Contains("Your link has expired.", await client.GetStringAsync("/accounts/reset-password?userid=" + user.UserId + "&recoverycode=old"));
@@ -171,8 +171,8 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ActivationLinkLeadsToCreatePasswordWhichActivatesTheUserAndTenantCopies()
         {
-            var user = Pending("j10@t.test");
-            var clientId = site.AddTenant("http://j10.example.test", "s", null, user.UserId);
+            var user = Pending("activation@t.test");
+            var clientId = site.AddTenant("http://activation.example.test", "s", null, user.UserId);
             var tenantDb = new SqliteDataProvider((string)Scalar("SELECT ConnectionString FROM IdP_TenantInfo WHERE Id = @p0", clientId));
             tenantDb.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_User (Id, Email, IsActive, IsActivated) VALUES (@p0, @p1, 0, 0)", user.UserId, user.Email));
             var client = site.Client();
@@ -189,30 +189,30 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ActivationOfAPendingTenantActivatesItsOwnerAndSignsIn()
         {
-            var user = Pending("j10-owner@t.test");
-            var clientId = site.AddTenant("http://j10b.example.test", "s", user.UserId);
+            var user = Pending("pending-tenant-owner@t.test");
+            var clientId = site.AddTenant("http://pending-tenant.example.test", "s", user.UserId);
             Exec("UPDATE IdP_TenantInfo SET TenantStatus = 0, ActivationExpirationDate = @p0 WHERE Id = @p1", DateTime.UtcNow.AddDays(1), clientId);
-            var sent = await Text(site.Client(), "/accounts/resenduseractivationcode", "Subdomain", "j10b", "TenantEmail", user.Email, "ActivationCode", "code", "TenantId", clientId.ToString(), "CallBackUri", "http://j10b.example.test/welcome");
+            var sent = await Text(site.Client(), "/accounts/resenduseractivationcode", "Subdomain", "pending-tenant", "TenantEmail", user.Email, "ActivationCode", "code", "TenantId", clientId.ToString(), "CallBackUri", "http://pending-tenant.example.test/welcome");
             Assert.Contains("A new activation email has been sent to " + user.Email, sent);
             var code = (string)Scalar("SELECT ActivationCode FROM IdP_User WHERE Id = @p0", user.UserId);
             Exec("UPDATE IdP_TenantInfo SET ActivationCode = @p0 WHERE Id = @p1", code, clientId);
 
             var response = await site.Client().GetAsync(MailedLink(user.Email, "accounts/activate"));
-            Assert.Equal("http://j10b.example.test/welcome", Location(response));
+            Assert.Equal("http://pending-tenant.example.test/welcome", Location(response));
             Assert.Matches("\\.ASPXAUTH=[^;]+;", Cookies(response));
             Assert.Equal(1L, Convert.ToInt64(Scalar("SELECT TenantStatus FROM IdP_TenantInfo WHERE Id = @p0", clientId)));
             Assert.True(Convert.ToBoolean(Scalar("SELECT IsActive FROM IdP_User WHERE Id = @p0", user.UserId)));
 
             // A return address that is not a client site's: the owner goes to the profile page instead.
             Exec("UPDATE IdP_TenantInfo SET TenantStatus = 0 WHERE Id = @p0", clientId);
-            var foreign = MailedLink(user.Email, "accounts/activate").Replace(Uri.EscapeDataString("http://j10b.example.test/welcome"), Uri.EscapeDataString("http://evil.example.test/"));
+            var foreign = MailedLink(user.Email, "accounts/activate").Replace(Uri.EscapeDataString("http://pending-tenant.example.test/welcome"), Uri.EscapeDataString("http://evil.example.test/"));
             Assert.Equal("/user/profile", Location(await site.Client().GetAsync(foreign)));
         }
 
         [Fact]
         public async Task ExpiredUsedAndInvalidActivationLinksShowTheirPages()
         {
-            var user = Pending("j10-links@t.test");
+            var user = Pending("activation-pages@t.test");
             var client = site.Client();
             await Post(client, "/accounts/recover", "email", user.Email, "form-submit", "true");
             var link = MailedLink(user.Email, "accounts/activate");
@@ -228,13 +228,13 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task EmailValidationLeadsInactiveUsersToActivationAndSavePasswordActivates()
         {
-            var user = Pending("j10-validate@t.test");
-            site.AddUser("j10-active@t.test", Password);
+            var user = Pending("validate-pending@t.test");
+            site.AddUser("validate-active@t.test", Password);
             var client = site.Client();
-            Assert.Equal("{\"isActive\":false,\"directoryType\":1,\"action\":\"/accounts/email-verification\"}", await Text(client, "/accounts/validateemail", "email", user.Email, "callBackUri", "http://j10.example.test/"));
+            Assert.Equal("{\"isActive\":false,\"directoryType\":1,\"action\":\"/accounts/email-verification\"}", await Text(client, "/accounts/validateemail", "email", user.Email, "callBackUri", "http://validate-email.example.test/"));
             Assert.Contains("Your account " + user.Email + " is not activated yet.", await client.GetStringAsync("/accounts/email-verification"));
-            Assert.Equal("{\"isActive\":true,\"directoryType\":1}", await Text(client, "/accounts/validateemail", "email", "j10-active@t.test"));
-            Assert.Equal("{\"isActive\":false}", await Text(client, "/accounts/validateemail", "email", "j10-nobody@t.test"));
+            Assert.Equal("{\"isActive\":true,\"directoryType\":1}", await Text(client, "/accounts/validateemail", "email", "validate-active@t.test"));
+            Assert.Equal("{\"isActive\":false}", await Text(client, "/accounts/validateemail", "email", "validate-nobody@t.test"));
 
             Assert.Equal("Failure", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", ""));
             Assert.Equal("Failure", await Text(client, "/accounts/savepasswordactivate", "UserId", user.UserId.ToString(), "Password", "Saved#111"));

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J6 OAuth 2 authorization server: authorize, code, token, refresh, and its refusals.</summary>
+    /// <summary>The OAuth 2 authorization server: authorize, code, token, refresh, and its refusals.</summary>
     [Collection("site")]
     public class OAuthServerTests
     {

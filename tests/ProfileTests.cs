@@ -12,7 +12,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J14 profile pages, J15 edit profile and language, J16 change password, J17 avatar and picture, J18 close account, J21 content files.</summary>
+    /// <summary>Profile pages, profile edit and language, password change, avatar and picture, account closing, content files.</summary>
     [Collection("site")]
     public class ProfileTests
     {
@@ -29,11 +29,11 @@ namespace IdentityProvider.Tests
         public async Task ProfilePagesShowTheUserAndTheLanguages()
         {
             Assert.StartsWith("/login", (await site.Client().GetAsync("/user/profile")).Headers.Location.OriginalString);
-            var client = await site.SignedIn(site.AddUser("j14@example.test", Password).Email, Password);
+            var client = await site.SignedIn(site.AddUser("profile-pages@example.test", Password).Email, Password);
             foreach (var url in new[] { "/user/profile", "/profile/edit", "/profile/notification-settings" })
             {
                 var page = await client.GetStringAsync(url);
-                Assert.Contains("value=\"j14@example.test\"", page);
+                Assert.Contains("value=\"profile-pages@example.test\"", page);
                 Assert.Contains("<option selected=\"selected\" value=\"en-US\">", page);
             }
 
@@ -43,7 +43,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ProfileEditIsStoredAndMailedAndLanguageSetsCookies()
         {
-            var user = site.AddUser("j15@example.test", Password);
+            var user = site.AddUser("profile-edit@example.test", Password);
             var client = await site.SignedIn(user.Email, Password);
             var json = await Post(client, "/user/updateuserprofile", "email", user.Email, "firstname", "anne", "lastname", "van lee", "mobile", "555");
             Assert.Equal("Anne", (string)json["Data"]["detail"]["firstName"]);
@@ -52,7 +52,7 @@ namespace IdentityProvider.Tests
             Assert.NotNull(site.Mail.WaitFor(user.Email, "profile has been updated"));
 
             // The form names another account's email: the signed-in user's own profile is the one updated.
-            var other = site.AddUser("j15-other@example.test", Password);
+            var other = site.AddUser("profile-edit-other@example.test", Password);
             await Post(client, "/user/updateuserprofile", "email", other.Email, "firstname", "eve", "lastname", "x", "mobile", "666");
             Assert.Equal(new object[] { "Test", DBNull.Value }, site.Query("SELECT FirstName, Contact FROM IdP_User WHERE Id = @p0", other.UserId).Rows[0].ItemArray);
             Assert.Equal("Eve", site.Query("SELECT FirstName FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
@@ -85,8 +85,8 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ChangedPasswordSignsInAndReachesTheTenantCopies()
         {
-            var user = site.AddUser("j16@example.test", Password);
-            var clientId = site.AddTenant("http://j16.example.test", "s3cret", user.UserId, user.UserId);
+            var user = site.AddUser("password-change@example.test", Password);
+            var clientId = site.AddTenant("http://password-change.example.test", "s3cret", user.UserId, user.UserId);
             SqliteDataProvider.SchemaFile = Path.Combine(Paths.Root, "src", "App_Data", "schema.sql");
             var tenantDb = new SqliteDataProvider((string)site.Query("SELECT ConnectionString FROM IdP_TenantInfo WHERE Id = @p0", clientId).Rows[0][0]);
             Assert.True(tenantDb.ExecuteNonQuery(new SqlQuery("INSERT INTO IdP_User (Id, Email) VALUES (@p0, @p1)", user.UserId, user.Email)).Status);
@@ -105,9 +105,9 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task UpdatesTheDatabaseRefusesAreReportedAsFailed()
         {
-            var user = site.AddUser("j16-refused@example.test", Password);
+            var user = site.AddUser("update-refused@example.test", Password);
             var client = await site.SignedIn(user.Email, Password);
-            Assert.True(site.Db.ExecuteNonQuery(new SqlQuery($"CREATE TRIGGER refuse_j16 BEFORE UPDATE OF Password, FirstName ON IdP_User WHEN NEW.Id = '{user.UserId}' BEGIN SELECT RAISE(ABORT, 'refused'); END")).Status);
+            Assert.True(site.Db.ExecuteNonQuery(new SqlQuery($"CREATE TRIGGER refuse_user_update BEFORE UPDATE OF Password, FirstName ON IdP_User WHEN NEW.Id = '{user.UserId}' BEGIN SELECT RAISE(ABORT, 'refused'); END")).Status);
             try
             {
                 Assert.Equal("error", (string)(await Post(client, "/user/updatepassword", "oldPassword", Password, "newPassword", "New#Pass1"))["Data"]["status"]);
@@ -115,20 +115,20 @@ namespace IdentityProvider.Tests
             }
             finally
             {
-                site.Db.ExecuteNonQuery(new SqlQuery("DROP TRIGGER refuse_j16"));
+                site.Db.ExecuteNonQuery(new SqlQuery("DROP TRIGGER refuse_user_update"));
             }
         }
 
         [Fact]
         public async Task UploadedPictureIsServedInEverySizeUntilRemoved()
         {
-            var user = site.AddUser("j17@example.test", Password);
+            var user = site.AddUser("picture-upload@example.test", Password);
             var client = await site.SignedIn(user.Email, Password);
             var upload = new MultipartFormDataContent { { new ByteArrayContent(Png), "file", "red.png" } };
             var file = (string)JObject.Parse(await (await client.PostAsync("/fileupload/upload", upload)).Content.ReadAsStringAsync())["FileName"];
 
             // Another user who is not an admin changes nobody else's picture.
-            var other = await site.SignedIn(site.AddUser("j17-other@example.test", Password).Email, Password);
+            var other = await site.SignedIn(site.AddUser("picture-other@example.test", Password).Email, Password);
             Assert.Equal("", (string)(await Post(other, "/user/updateprofilepicture", "UserId", user.UserId.ToString(), "FileName", file))["picture"]);
             Assert.Equal(DBNull.Value, site.Query("SELECT Picture FROM IdP_User WHERE Id = @p0", user.UserId).Rows[0][0]);
             var picture = (string)(await Post(client, "/user/updateprofilepicture", "UserId", user.UserId.ToString(), "FileName", file))["picture"];
@@ -153,7 +153,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task AvatarIsTheDefaultWithoutAPictureOrAKnownUser()
         {
-            var user = site.AddUser("j17-none@example.test", Password);
+            var user = site.AddUser("picture-none@example.test", Password);
             foreach (var url in new[] { $"/user/avatar/{user.UserId}/64.png", $"/user/avatar/{Guid.NewGuid()}/64.png", "/user/avatar" })
             {
                 Assert.Equal(DefaultAvatar(), await Image(site.Client(), url));
@@ -163,7 +163,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task NonImagesAndUnknownUsersGetNoPictures()
         {
-            var client = await site.SignedIn(site.AddUser("j17-refused@example.test", Password).Email, Password);
+            var client = await site.SignedIn(site.AddUser("picture-refused@example.test", Password).Email, Password);
             var response = await client.PostAsync("/fileupload/upload", new MultipartFormDataContent { { new StringContent("not an image"), "file", "a.png" } });
             Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
             Assert.Equal("", (string)JObject.Parse(await response.Content.ReadAsStringAsync())["FileName"]);
@@ -173,7 +173,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task CloseRequestIsStoredMailedCancelledAndDataDownloaded()
         {
-            var user = site.AddUser("j18@example.test", Password);
+            var user = site.AddUser("close-account@example.test", Password);
             site.AddTenant("http://tenant.example.test", "s", user.UserId);
             var client = await site.SignedIn(user.Email, Password);
             Assert.Equal("/user/profile", (await client.GetAsync("/reactivate-account")).Headers.Location.OriginalString);
@@ -200,12 +200,12 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task ContentFilesComeFromAppDataWithTheirType()
         {
-            var folder = Path.Combine(site.SiteDir, "App_Data", "content", "images", "j21");
+            var folder = Path.Combine(site.SiteDir, "App_Data", "content", "images", "content-types");
             Directory.CreateDirectory(folder);
             foreach (var (name, type) in new[] { ("a.png", "image/png"), ("a.svg", "image/svg+xml"), ("a.ico", "image/x-icon"), ("a.csv", "text/csv") })
             {
                 File.WriteAllText(Path.Combine(folder, name), name);
-                var response = await site.Client().GetAsync("/content/images/j21/" + name);
+                var response = await site.Client().GetAsync("/content/images/content-types/" + name);
                 Assert.Equal(type, response.Content.Headers.ContentType.MediaType);
                 Assert.Equal(name, await response.Content.ReadAsStringAsync());
             }
@@ -214,7 +214,7 @@ namespace IdentityProvider.Tests
         [Fact]
         public async Task UserDataOutsideTheUsersFolderIsRefused()
         {
-            var user = site.AddUser("j18-outside@example.test", Password);
+            var user = site.AddUser("userdata-outside@example.test", Password);
             Directory.CreateDirectory(UserDataFolder(user.UserId));
             File.WriteAllText(Path.Combine(UserDataFolder(user.UserId), "..", "outside.zip"), "not-yours");
             var response = await (await site.SignedIn(user.Email, Password)).GetAsync("/user/downloaduserdata?fileName=../outside.zip");

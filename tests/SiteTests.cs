@@ -7,7 +7,7 @@ using Xunit;
 
 namespace IdentityProvider.Tests
 {
-    /// <summary>J1 start and setup redirect, J2 database unreachable, J3 login page, J20 error pages.</summary>
+    /// <summary>Start and setup redirect, unreachable database, login page, error pages.</summary>
     [Collection("site")]
     public class SiteTests
     {
@@ -75,8 +75,8 @@ namespace IdentityProvider.Tests
             var page = await client.GetStringAsync("/login");
             Assert.Contains("name=\"email\"", page);
             Assert.Contains("Azure ADFS", page);
-            site.AddUser("j3@example.test", "Secret#123");
-            await client.PostAsync("/login", SiteFixture.Form("email", "j3@example.test", "password", "Secret#123"));
+            site.AddUser("login-page@example.test", "Secret#123");
+            await client.PostAsync("/login", SiteFixture.Form("email", "login-page@example.test", "password", "Secret#123"));
             var again = await client.GetAsync("/login?ReturnUrl=%2fuser%2fprofile");
             Assert.Equal(HttpStatusCode.Redirect, again.StatusCode);
             Assert.Equal("/user/profile", again.Headers.Location.ToString());
