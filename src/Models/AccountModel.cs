@@ -36,7 +36,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
         private readonly GlobalAppSettings _globalAppSettings;
         private readonly TokenCryptography _tokenCryptography = new TokenCryptography(TokenCryptoServiceKeys.KeyBytes, TokenCryptoServiceKeys.InitVectorBytes);
         private readonly UserManagement _userManagement = new UserManagement(GlobalAppSettings.QueryBuilder, GlobalAppSettings.DataProvider);
-        private readonly TenantRegistrationManagement _tenantRegistrationManagementntManagement = new TenantRegistrationManagement();
+        private readonly TenantRegistrationManagement _tenantRegistrationManagement = new TenantRegistrationManagement();
         private readonly TenantInformationManagement _tenantInformationManagement = new TenantInformationManagement();
         private readonly IDPUserManagement _idpUserManagement = new IDPUserManagement();
 
@@ -93,12 +93,12 @@ namespace Syncfusion.Server.IdentityProvider.Models
                     LogExtension.LogError(string.Empty, "Exception while getting password from user Object.", ex, MethodBase.GetCurrentMethod(), "");
                 }
 
-                var result = false;
+                var isActive = false;
                 var isDeleted = false;
 
                 try
                 {
-                    result = user.IsActive;
+                    isActive = user.IsActive;
                 }
                 catch (Exception ex)
                 {
@@ -114,7 +114,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
                     LogExtension.LogError(string.Empty, "Exception while getting isDeleted from user object.", ex, MethodBase.GetCurrentMethod(), "");
                 }
 
-                if (result && !isDeleted)
+                if (isActive && !isDeleted)
                 {
                     if (!PasswordHash.ValidatePassword(password, hashedPassword))
                     {
@@ -125,7 +125,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
                 }
                 // Reached only when the user is active but deleted, or inactive; an inactive user
                 // is InvalidUser whether deleted or not.
-                if (result)
+                if (isActive)
                 {
                     return LogOnResponse.DeletedUser;
                 }
@@ -145,14 +145,13 @@ namespace Syncfusion.Server.IdentityProvider.Models
         {
             // The header is Base64 of "encryptedA:encryptedB"; the first part decrypts to "x;..."
             // whose first segment is used as the user name, the second to "credential;ip".
-            var auth = authHeader;
             var status = true;
             var result = LogOnResponse.InvalidUser;
             var message = string.Empty;
-            string tenantDNS = string.Empty;
+            string userName = string.Empty;
             try
             {
-                if (!string.IsNullOrWhiteSpace(auth))
+                if (!string.IsNullOrWhiteSpace(authHeader))
                 {
                     // When a request mode is given, the IP to compare against is taken from its
                     // decrypted second segment, replacing the caller's IP.
@@ -161,20 +160,20 @@ namespace Syncfusion.Server.IdentityProvider.Models
                         var decodeIP = Encoding.UTF8.GetString(Convert.FromBase64String(requestMode));
                         ipAddress = _tokenCryptography.Decrypt(decodeIP).Split(';')[1];
                     }
-                    var decode = Encoding.UTF8.GetString(Convert.FromBase64String(auth));
+                    var decode = Encoding.UTF8.GetString(Convert.FromBase64String(authHeader));
                     // The first ':' splits the two parts, so the first encrypted part must not
                     // contain a colon; with no colon IndexOf returns -1 and Substring throws,
                     // ending in the general catch.
-                    var semiColonIndex = decode.IndexOf(":");
-                    var encodedDns = decode.Substring(0, semiColonIndex);
-                    tenantDNS = _tokenCryptography.Decrypt(encodedDns).Split(';')[0];
-                    var encodedUserCreds = decode.Substring(semiColonIndex + 1);
+                    var colonIndex = decode.IndexOf(":");
+                    var encodedUserName = decode.Substring(0, colonIndex);
+                    userName = _tokenCryptography.Decrypt(encodedUserName).Split(';')[0];
+                    var encodedUserCreds = decode.Substring(colonIndex + 1);
                     var plainUserCreds = _tokenCryptography.Decrypt(encodedUserCreds).Split(';');
                     var credentialPassword =  Cryptography.Decryption(plainUserCreds[0]);
                     // Drops one wrapping character from each end, so "'abc'" becomes "abc"; a
                     // value shorter than two characters throws.
                     credentialPassword = credentialPassword.Substring(1, credentialPassword.Length - 2);
-                    result = IsValidCredentials(tenantDNS, credentialPassword);
+                    result = IsValidCredentials(userName, credentialPassword);
                     // The credential check runs first, but its result is reported only when the IP
                     // embedded in the token matches; otherwise the reply is unauthorized whatever
                     // the result was.
@@ -233,9 +232,9 @@ namespace Syncfusion.Server.IdentityProvider.Models
             catch (ApiException apiEx)
             {
                 ApiData apiData;
-                // Error code 1002 is reported to the caller as an invalid email rather than the
+                // UserNotFoundError is reported to the caller as an invalid email rather than the
                 // raw API message.
-                if ((int)apiEx.ErrorCode == 1002)
+                if (apiEx.ErrorCode == ErrorCode.UserNotFoundError)
                 {
                     apiData = new ApiData { Message = "Invalid email address.", StatusText = LogOnResponse.InvalidEmail.ToStatusText(), Success = false };
                 }
@@ -254,16 +253,14 @@ namespace Syncfusion.Server.IdentityProvider.Models
             catch (Exception ex)
             {
                 LogExtension.LogError(string.Empty, "Error in accounts login.", ex, MethodBase.GetCurrentMethod(), "");
-                var result1 = new ApiData
-                {
-                    Message = ex.Message,
-                    StatusText = ex.Message,
-                    Success = false
-                };
-
                 return new ApiResponse
                 {
-                    Data = result1,
+                    Data = new ApiData
+                    {
+                        Message = ex.Message,
+                        StatusText = ex.Message,
+                        Success = false
+                    },
                     ApiStatus = false
                 };
             }
@@ -287,7 +284,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
         }
         public UnprotectJwtToken UnprotectJwtToken(string token)
         {
-            return _tenantRegistrationManagementntManagement.UnprotectJwtToken(token);
+            return _tenantRegistrationManagement.UnprotectJwtToken(token);
         }
 
         /// <summary>
@@ -295,7 +292,7 @@ namespace Syncfusion.Server.IdentityProvider.Models
         /// </summary>        
         public TenantInfo FindTenantByActivationCode(string activationCode, Guid tenantInfoId)
         {
-            return _tenantRegistrationManagementntManagement.FindTenantByActivationCode(activationCode, tenantInfoId);
+            return _tenantRegistrationManagement.FindTenantByActivationCode(activationCode, tenantInfoId);
         }
 
         /// <summary>
@@ -305,12 +302,12 @@ namespace Syncfusion.Server.IdentityProvider.Models
         {
             // The user is activated first, then the tenant, then the tenant information; a failure
             // at a step stops the chain but does not undo earlier steps.
-            if (_tenantRegistrationManagementntManagement.ActivateUser(tenantInfo.User.UserId))
+            if (_tenantRegistrationManagement.ActivateUser(tenantInfo.User.UserId))
             {
-                if (_tenantRegistrationManagementntManagement.ActivateTenant(tenantInfo.Tenant.TenantId, tenantInfo.User.UserId))
+                if (_tenantRegistrationManagement.ActivateTenant(tenantInfo.Tenant.TenantId, tenantInfo.User.UserId))
                 {
                     // Activate Tenant Information
-                    _tenantRegistrationManagementntManagement.ActivateTenantInformation(tenantInfo.TenantInfoId, (TenantType)tenantInfo.TenantTypeId);
+                    _tenantRegistrationManagement.ActivateTenantInformation(tenantInfo.TenantInfoId, (TenantType)tenantInfo.TenantTypeId);
                     return true;
                 }
                 return false;

@@ -34,7 +34,7 @@ namespace Syncfusion.Server.UMS.Models
                     LastName = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.LastName),
                     FullName = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.DisplayName),
                     EmailId = row.Field<string>(GlobalAppSettings.DBColumns.DB_User.Email),
-                    Status = bool.TryParse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString(), out bool outputValue) ? outputValue ? UserStatus.Active : UserStatus.Inactive : int.Parse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString()) == 1 ? UserStatus.Active : UserStatus.Inactive,
+                    Status = bool.TryParse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString(), out bool isActive) ? isActive ? UserStatus.Active : UserStatus.Inactive : int.Parse(row.Field<object>(GlobalAppSettings.DBColumns.DB_User.IsActive).ToString()) == 1 ? UserStatus.Active : UserStatus.Inactive,
                     ActiveDirectoryUserId = Guid.Parse(row.Field<object>("ActiveDirectoryUserId").ToString()),
                 }).ToList();
                 return new EntityData<ActiveDirectoryUserImport>
@@ -69,9 +69,7 @@ namespace Syncfusion.Server.UMS.Models
                 int notExistedInAd = 0;
                 int duplicateUsersCount = 0;
                 int invalidUsers = 0;
-                List<User> restUsers = new List<User>(); ;
-
-                restUsers = new UserManagement().GetAllActiveInactiveUsers();
+                List<User> localUsers = new UserManagement().GetAllActiveInactiveUsers();
 
                 AzureADDetail azureADDetail = new UserManagement().GetAzureADDetails();
                 string message = string.Empty;
@@ -93,16 +91,15 @@ namespace Syncfusion.Server.UMS.Models
                             Users adUserDetails = response.Data as Users;
                             if (adUserDetails.UserId != Guid.Empty)
                             {
-                                // Despite its name, this is true when the email is free to use:
-                                // either no local user has it, or the only match is this same
-                                // user. A blank email also counts as free.
-                                var emailExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId)) ? (restUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower()) == null) || (restUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower() && s.UserId == user.UserId) != null) : true;
+                                // The email is free to use when no local user has it, or the
+                                // only match is this same user. A blank email also counts as free.
+                                var isEmailAvailable = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId)) ? (localUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower()) == null) || (localUsers.Find(s => s.Email?.ToLower() == adUserDetails.EmailId.ToLower() && s.UserId == user.UserId) != null) : true;
                                 bool invalidEmail = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId) && (((adUserDetails.EmailId.Contains(" ") || !new UserManagement().IsValidEmail(adUserDetails.EmailId)))));
                                 // Catches two users in this same batch that resolve to the same
                                 // email, compared case-insensitively against the users already
                                 // processed.
                                 bool duplicateUserExists = (!string.IsNullOrWhiteSpace(adUserDetails.EmailId) && (adUsersDetails.Find(s => s.EmailId?.ToLower() == adUserDetails.EmailId.ToLower())) != null);
-                                if (invalidEmail || !emailExists || duplicateUserExists)
+                                if (invalidEmail || !isEmailAvailable || duplicateUserExists)
                                 {
                                     string errorMessage = string.Empty;
                                     if (invalidEmail)
@@ -112,7 +109,7 @@ namespace Syncfusion.Server.UMS.Models
                                     // A user can increase both the invalid and duplicate counts,
                                     // but gets only one message, with an invalid email taking
                                     // priority.
-                                    if ((!emailExists || duplicateUserExists))
+                                    if ((!isEmailAvailable || duplicateUserExists))
                                     {
                                         duplicateUsersCount = duplicateUsersCount + 1;
                                     }
@@ -121,7 +118,7 @@ namespace Syncfusion.Server.UMS.Models
                                     {
                                         errorMessage = errorMessage + "Email address is invalid." + "<br/>";
                                     }
-                                    else if (!emailExists)
+                                    else if (!isEmailAvailable)
                                     {
                                         errorMessage = errorMessage + "Email address already exists." + "<br />";
                                     }
@@ -204,14 +201,14 @@ namespace Syncfusion.Server.UMS.Models
                 {
                     usersList.ForEach(s =>
                     {
-                        var duplictate = duplicateUsers.FirstOrDefault(t => t.UserId == s.UserId);
-                        if (duplictate == null)
+                        var duplicate = duplicateUsers.FirstOrDefault(t => t.UserId == s.UserId);
+                        if (duplicate == null)
                         {
                             return;
                         }
 
-                        s.IsDuplicated = duplictate.IsDuplicated;
-                        s.DisplayMessage = duplictate.DisplayMessage;
+                        s.IsDuplicated = duplicate.IsDuplicated;
+                        s.DisplayMessage = duplicate.DisplayMessage;
                     });
                     message = message + "Please click OK to check the list behind regarding the invalid or duplicate users.";
                 }
