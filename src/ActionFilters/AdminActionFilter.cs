@@ -34,13 +34,9 @@ namespace Syncfusion.Server.IdentityProvider.ActionFilters
             {
               
 
-                GlobalAppSettings globalSettings = new GlobalAppSettings();
-
                //checking a login user is admin user or normal user
 
-                bool IsAdmin = globalSettings.IsAdmin((((ServerPrincipal)(filterContext).HttpContext.User).UserId));
-
-                if (!IsAdmin)
+                if (!new GlobalAppSettings().IsAdmin(((ServerPrincipal)filterContext.HttpContext.User).UserId))
                 {
                     // if user is normal user
 

@@ -331,9 +331,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                 if (!user.IsActive)
                 {
-                    bool form_submit = Request["form-submit"] != null && Convert.ToBoolean(Request["form-submit"]);
-
-                    if (form_submit)
+                    if (Request["form-submit"] != null && Convert.ToBoolean(Request["form-submit"]))
                     {
                         var tenant = _tenantInformationManagement.GetTenants(user.UserId).FirstOrDefault();
 
@@ -380,7 +378,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 }
                 else
                 {
-                    DataResponse forgotPasswordResponse = _userManagement.SetResetPasswordForUser(user.UserId); ;
+                    DataResponse forgotPasswordResponse = _userManagement.SetResetPasswordForUser(user.UserId);
 
                     // Sending reset code mail.
                     if (forgotPasswordResponse.Success)
@@ -684,8 +682,8 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                 if (Request.Url != null && Request.UrlReferrer != null)
                 {
-                    var requestAuthority = Request.Url.Authority.ToString();
-                    var referrerAuthority = Request.UrlReferrer.Authority.ToString();
+                    var requestAuthority = Request.Url.Authority;
+                    var referrerAuthority = Request.UrlReferrer.Authority;
 
                     // Return to the application that requested the logout.
                     if (requestAuthority != referrerAuthority)
@@ -789,8 +787,8 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     string password = Request["Password"];
                     User user = _userManagement.FindUserByUserId(userId);
                     string activationCode = _accountModel.UnprotectJwtToken(Request["token"]).ActivationCode;
-                    bool Activate = !string.IsNullOrEmpty(activationCode) && user.ActivationCode == activationCode && !user.IsActivated && _userManagement.ActivateUser(userId, password);
-                    return Activate.ToString();
+                    bool isActivated = !string.IsNullOrEmpty(activationCode) && user.ActivationCode == activationCode && !user.IsActivated && _userManagement.ActivateUser(userId, password);
+                    return isActivated.ToString();
                 }
                 else
                 {
@@ -815,7 +813,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             Session.Abandon();
             Guid userId = Guid.Parse(Request["userId"]);
             string recoveryCode = Request["recoveryCode"];
-            string lastPasswordUpdatedCode = string.Empty;
+            string activationCode = string.Empty;
             try
             {
                 string password = Request["password"];
@@ -823,12 +821,12 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 bool isAccountActivate = false;
                 if (!string.IsNullOrEmpty(Request["token"]))
                 {
-                    lastPasswordUpdatedCode = _accountModel.UnprotectJwtToken(Request["token"]).ActivationCode;
+                    activationCode = _accountModel.UnprotectJwtToken(Request["token"]).ActivationCode;
                     isAccountActivate = true;
                 }
-                if (user.ResetPasswordCode == recoveryCode.Trim(' ') || (user.ActivationCode == lastPasswordUpdatedCode && !user.IsActivated))
+                if (user.ResetPasswordCode == recoveryCode.Trim(' ') || (user.ActivationCode == activationCode && !user.IsActivated))
                 {
-                    var encryptedPassword = Base.Encryption.PasswordHash.HashPassword(password);
+                    var hashedPassword = Base.Encryption.PasswordHash.HashPassword(password);
                     var updatedTime = DateTime.UtcNow;
 
                     var updateColumnValues = new List<UpdateColumn>
@@ -836,7 +834,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         new UpdateColumn
                         {
                             ColumnName = GlobalAppSettings.DBColumns.DB_User.Password,
-                            Value = encryptedPassword
+                            Value = hashedPassword
                         },
                         new UpdateColumn
                         {
@@ -855,7 +853,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         }
                     };
 
-                    if (!string.IsNullOrEmpty(lastPasswordUpdatedCode))
+                    if (!string.IsNullOrEmpty(activationCode))
                     {
                         updateColumnValues.Add(new UpdateColumn
                         {
@@ -1058,7 +1056,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     if (tenants != null && tenants.Count > 0)
                     {
                         var tenant = tenants.FirstOrDefault();
-                        var UserLoginValidator = new UserLoginValidator()
+                        var loginValidator = new UserLoginValidator()
                         {
                             Subdomain = tenant.Subdomain,
                             TenantEmail = user.Email,
@@ -1069,21 +1067,21 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                         if (tenant.TenantStatus == TenantStatus.IsVerificationPending || tenant.TenantStatus == TenantStatus.IsVerified)
                         {
-                            UserLoginValidator.CallBackUri = CloudAppConfig.TenantAppURL + "/bi/setup?id=" + tenant.Id;
+                            loginValidator.CallBackUri = CloudAppConfig.TenantAppURL + "/bi/setup?id=" + tenant.Id;
                         }
                         else
                         {
-                            UserLoginValidator.CallBackUri = string.IsNullOrWhiteSpace(callBackUri) ? CloudAppConfig.IdPUrl : callBackUri;
+                            loginValidator.CallBackUri = string.IsNullOrWhiteSpace(callBackUri) ? CloudAppConfig.IdPUrl : callBackUri;
                         }
 
-                        Session["UserLoginValidator"] = UserLoginValidator;
+                        Session["UserLoginValidator"] = loginValidator;
                         return Json(new { isActive = user.IsActive, directoryType = user.DirectoryTypeId, action = Url.Action("InvalidUserActivation") });
                     }
                     else
                     {
                         var tenant = _tenantInformationManagement.GetUserTenantList(user.UserId).FirstOrDefault();
 
-                        var UserLoginValidator = new UserLoginValidator()
+                        var loginValidator = new UserLoginValidator()
                         {
                             Subdomain = tenant != null ? tenant.Subdomain : new Uri(CloudAppConfig.IdPUrl)?.Host.Split('.')[0],
                             TenantEmail = user.Email,
@@ -1093,7 +1091,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             CallBackUri = string.IsNullOrWhiteSpace(callBackUri) ? CloudAppConfig.IdPUrl : callBackUri
                         };
 
-                        Session["UserLoginValidator"] = UserLoginValidator;
+                        Session["UserLoginValidator"] = loginValidator;
                         return Json(new { isActive = user.IsActive, directoryType = user.DirectoryTypeId, action = Url.Action("InvalidUserActivation") });
                     }
                 }
@@ -1116,8 +1114,8 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             azureAdDetail.ClientKey = ConfigurationManager.AppSettings["AzureClientKey"];
             azureAdDetail.TenantName = ConfigurationManager.AppSettings["AzureTenantName"];
             AuthenticationResult result = GetAuthenticationResult(azureAdDetail.TenantName, azureAdDetail.ClientId, azureAdDetail.ClientKey, AzureADDetail.Resource, AzureADDetail.AuthenticationEndpoint);
-            string graphQuery1 = AzureADDetail.Resource + "/" + azureAdDetail.TenantName + "/users?api-version=1.6";
-            var azureADUserDetails = GetAllUserDetails(graphQuery1, result.AccessToken, true).Data as List<Base.ActiveDirectory.AzureADUser>;
+            string graphQuery = AzureADDetail.Resource + "/" + azureAdDetail.TenantName + "/users?api-version=1.6";
+            var azureADUserDetails = GetAllUserDetails(graphQuery, result.AccessToken, true).Data as List<Base.ActiveDirectory.AzureADUser>;
             foreach (Base.ActiveDirectory.AzureADUser azureADUserDetail in azureADUserDetails)
             {
                 DateTime actualCreatedDate;
@@ -1358,13 +1356,13 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 return View("../Error/OAuthAccessDenied");
             }
             var authProviderLocation = Request["authProviderLocation"];
-            var openIdCtx = JsonConvert.DeserializeObject<OIDCAuthSettings>(authSettings);
+            var openIdSettings = JsonConvert.DeserializeObject<OIDCAuthSettings>(authSettings);
             var props = new Dictionary<string, string>
                 {
-                    { "Authority", openIdCtx.Authority },
-                    { "ClientId", openIdCtx.ClientId },
-                    { "ClientSecret", openIdCtx.ClientSecret},
-                    { "Identifier", openIdCtx.Identifier},
+                    { "Authority", openIdSettings.Authority },
+                    { "ClientId", openIdSettings.ClientId },
+                    { "ClientSecret", openIdSettings.ClientSecret},
+                    { "Identifier", openIdSettings.Identifier},
                     {"AuthProviderLocation", authProviderLocation }
                 };
             if (!string.IsNullOrWhiteSpace(tenantId))
@@ -1478,7 +1476,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             _userManagement.UpdateUserProfileDetails(updatedColumnValues, user.UserId);
                         }
                         bool isAdmin = _globalAppSettings.IsAdmin(user.UserId);
-                        if (tenantId != Guid.Empty && !(new IDPUserManagement().IsUserHasTenantAcess(tenantId, null, user.UserId)))
+                        if (tenantId != Guid.Empty && !(new IDPUserManagement().IsUserHasTenantAccess(tenantId, null, user.UserId)))
                         {
                             var authProviderLocation = (AuthProviderLocation)Enum.Parse(typeof(AuthProviderLocation), info.Properties.Dictionary["AuthProviderLocation"]);
                             _accountModel.AddOpenIdUserinTenant(tenantId, user, authProviderLocation);
@@ -1526,18 +1524,18 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             var ctx = Request.GetOwinContext();
             if (TempData["isExternalLogin"] != null)
             {
-                var OAuthAuthSettings = new List<AuthSettings>();
+                var oAuthAuthSettings = new List<AuthSettings>();
                 if (TempData["useGlobalProvider"] != null && TempData["useGlobalProvider"].ToString().ToLower().Equals("true"))
                 {
-                    OAuthAuthSettings = new AuthenticationManagement().GetAuthSettings(null, AuthProvider.OAuth);
+                    oAuthAuthSettings = new AuthenticationManagement().GetAuthSettings(null, AuthProvider.OAuth);
                 }
                 else
                 {
-                    OAuthAuthSettings = new AuthenticationManagement().GetAuthSettings(Guid.Parse(tenantId), AuthProvider.OAuth);
+                    oAuthAuthSettings = new AuthenticationManagement().GetAuthSettings(Guid.Parse(tenantId), AuthProvider.OAuth);
                 }
-                if (OAuthAuthSettings != null && OAuthAuthSettings.Count > 0)
+                if (oAuthAuthSettings != null && oAuthAuthSettings.Count > 0)
                 {
-                    authSettings = JsonConvert.SerializeObject(OAuthAuthSettings[0].OAuthAuthSettings);
+                    authSettings = JsonConvert.SerializeObject(oAuthAuthSettings[0].OAuthAuthSettings);
                 }
                 if (TempData["ReturnUrl"] != null)
                 {
@@ -1551,7 +1549,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             var verifier = string.Empty;
             var code_challenge = _accountModel.CreateCodeChallenge(out verifier);
             var authProviderLocation = Request["authProviderLocation"];
-            var authCtx = new Dictionary<string, string>
+            var props = new Dictionary<string, string>
                     {
                         { "OAuthSettings", authSettings },
                         { "CodeVerifier", verifier },
@@ -1560,9 +1558,9 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     };
             if (!string.IsNullOrWhiteSpace(tenantId))
             {
-                authCtx.Add("TenantId", tenantId);
+                props.Add("TenantId", tenantId);
             }
-            var prop = new AuthenticationProperties(authCtx)
+            var prop = new AuthenticationProperties(props)
             {
                 RedirectUri = Url.Action("LoginCallbackOauth", "Accounts") + "?returnurl=" + Url.Encode(authReturnUrl),
                 IsPersistent = true
@@ -1671,7 +1669,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                             _userManagement.UpdateUserProfileDetails(updatedColumnValues, user.UserId);
                         }
                         bool isAdmin = _globalAppSettings.IsAdmin(user.UserId);
-                        if (tenantId != Guid.Empty && !(new IDPUserManagement().IsUserHasTenantAcess(tenantId, null, user.UserId)))
+                        if (tenantId != Guid.Empty && !(new IDPUserManagement().IsUserHasTenantAccess(tenantId, null, user.UserId)))
                         {
                             var authProviderLocation = (AuthProviderLocation)Enum.Parse(typeof(AuthProviderLocation), info.Properties.Dictionary["AuthProviderLocation"]);
                             _accountModel.AddOpenIdUserinTenant(tenantId, user, authProviderLocation);
@@ -1749,11 +1747,11 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
 
                 if (returnUrl.IsSet())
-                    returnUrl = (LocalizedApplication.Current.UrlLocalizerForApp
+                    returnUrl = LocalizedApplication.Current.UrlLocalizerForApp
                                                       .SetLangTagInUrlPath(HttpContext,
                                                                            returnUrl,
                                                                            UriKind.RelativeOrAbsolute,
-                                                                           i18nLanguageTag == null ? null : i18nLanguageTag.ToString()).ToString());
+                                                                           i18nLanguageTag == null ? null : i18nLanguageTag.ToString());
                 return Json(new
                 {
                     returnUrl = returnUrl

@@ -58,8 +58,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public ActionResult ExternalLogin(string provider, string returnUrl, string clientId, string email)
         {
             // Request a redirect to the external login provider
-            System.Web.HttpRequestBase httpRequestBase = Request;
-            IOwinContext context = httpRequestBase.GetOwinContext();
+            IOwinContext context = Request.GetOwinContext();
 
             #region Azure ADFS
 
@@ -175,10 +174,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     string clientId = HttpUtility.ParseQueryString(new Uri(HttpUtility.UrlDecode(Request.Url.AbsoluteUri)).Query).Get("client_id");
                     ViewBag.ClientId = clientId;
 
-                    List<AuthSettings> authsettingsListForTenant;
-                    AuthenticationManagement _authenticationManagement = new AuthenticationManagement();
-                    authsettingsListForTenant = _authenticationManagement.GetAuthSettingsForTenantLogin(Guid.Parse(clientId));
-                    ViewBag.AuthSettings = authsettingsListForTenant;
+                    ViewBag.AuthSettings = new AuthenticationManagement().GetAuthSettingsForTenantLogin(Guid.Parse(clientId));
                     string wildCardDomain = AppUrlHelpers.GetWildCardDomain(new Uri(HttpUtility.ParseQueryString(new Uri(HttpUtility.UrlDecode(Request.Url.AbsoluteUri)).Query).Get("redirect_uri")));
                     ViewBag.LoginLogo = !string.IsNullOrEmpty(wildCardDomain) && wildCardDomain.ToLower() == "reporting.example" ? CloudAppConfig.BoldReportsLoginLogoUrl
                         : ((clientId != CloudAppConfig.InternalAppClientId && !String.IsNullOrWhiteSpace((clientId))) ?
@@ -232,7 +228,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public ActionResult Login(string email, string password, string remember, string returnUrl, Guid clientId)
         {
             ViewBag.LoginLogo = clientId.ToString() != CloudAppConfig.InternalAppClientId && !String.IsNullOrWhiteSpace((clientId.ToString())) ?
-                        _accountModel.GetClientLoginLogo(Guid.Parse(clientId.ToString())) : GlobalAppSettings.SystemSettings.LoginLogo;
+                        _accountModel.GetClientLoginLogo(clientId) : GlobalAppSettings.SystemSettings.LoginLogo;
 
             returnUrl = (returnUrl != null) ? (((Session["returnUrl"] != null)) ? Session["returnUrl"].ToString() : returnUrl) : string.Empty;
 
@@ -282,8 +278,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
                         if (clientId != Guid.Parse(CloudAppConfig.InternalAppClientId))
                         {
-                            var _idpUserManagement = new IDPUserManagement();
-                            if (!_idpUserManagement.IsUserHasTenantAcess(clientId, email))
+                            if (!new IDPUserManagement().IsUserHasTenantAccess(clientId, email))
                             {
                                 ViewBag.ReturnUrl = returnUrl;
                                 ViewBag.Email = email;
@@ -305,8 +300,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                                 return View("../Error/AccessDeniedForTenant");
                             }
                         }
-                        Microsoft.Owin.Security.IAuthenticationManager authentication = System.Web.HttpContextBaseExtensions.GetOwinContext(HttpContext).Authentication;
-                        authentication.SignIn(new Microsoft.Owin.Security.AuthenticationProperties { IsPersistent = isPersistent }, new List<ClaimsIdentity> { new ClaimsIdentity(new List<Claim> { new Claim(ClaimTypes.Name, Request.Form["email"]) }, "Cookies") }.ToArray());
+                        HttpContext.GetOwinContext().Authentication.SignIn(new Microsoft.Owin.Security.AuthenticationProperties { IsPersistent = isPersistent }, new List<ClaimsIdentity> { new ClaimsIdentity(new List<Claim> { new Claim(ClaimTypes.Name, Request.Form["email"]) }, "Cookies") }.ToArray());
 
                         return new RedirectResult(returnUrl);
 
@@ -514,9 +508,9 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             try
             {
                 // Rquest should only come from internal domain
-                string reequestedHostName = Request.UrlReferrer != null ? Request.UrlReferrer.Authority.ToLowerInvariant() : string.Empty;
-                if (reequestedHostName.EndsWith(Syncfusion.Server.Base.GlobalAppSettings.DomainName) || reequestedHostName == GlobalAppSettings.BrandingDomain ||
-                    reequestedHostName.EndsWith("reporting.example"))
+                string requestedHostName = Request.UrlReferrer != null ? Request.UrlReferrer.Authority.ToLowerInvariant() : string.Empty;
+                if (requestedHostName.EndsWith(Syncfusion.Server.Base.GlobalAppSettings.DomainName) || requestedHostName == GlobalAppSettings.BrandingDomain ||
+                    requestedHostName.EndsWith("reporting.example"))
                 {
                     // To get the host name based on the string count
                     string wildCardDomain = AppUrlHelpers.GetWildCardDomain(Request.Url);
@@ -540,7 +534,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 }
                 else
                 {
-                    responseData.Message = reequestedHostName + " domain names was not valid.";
+                    responseData.Message = requestedHostName + " domain names was not valid.";
                 }
             }
             catch (Exception exp)

@@ -17,7 +17,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
     {
         #region----------PRIVATE---------
         private readonly UserManagement _userManagement = new UserManagement();
-        private readonly ClaimsFactory _userClaimManagement = new ClaimsFactory();
+        private readonly ClaimsFactory _claimsFactory = new ClaimsFactory();
         #endregion
 
         #region ---------- PUBLIC-------------
@@ -57,12 +57,12 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                         if (userDetailExist != null && userDetailExist.IsActive)
                         {
                             
-                            var authProperties = new UserClaimsDetail()
+                            var claimsDetail = new UserClaimsDetail()
                             {
                                 AvatarUrl = GlobalAppSettings.SystemSettings.BaseUrl + "/en-us/user/avatar?id=" + userDetailExist.UserId,
                                 IsPersistent = currentUser.Properties.IsPersistent
                             };
-                            var userIdentity = _userClaimManagement.CreateIdentityAsync(existingIdentity, userDetailExist, authProperties);
+                            var userIdentity = _claimsFactory.CreateIdentity(existingIdentity, userDetailExist, claimsDetail);
                             try
                             {
                                 authenticationManager.SignIn(userIdentity);

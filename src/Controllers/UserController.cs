@@ -26,7 +26,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
     public class UserController : BaseController
     {
         readonly JavaScriptSerializer _javascriptserializer = new();
-        readonly UserManagement _userDetails = new();
+        readonly UserManagement _userManagement = new();
         readonly UserManagementModel _userManagementModel = new();
         readonly UserModel _userProfile = new();
         readonly TokenCryptography _tokenCryptography = new(TokenCryptoServiceKeys.KeyBytes, TokenCryptoServiceKeys.InitVectorBytes);
@@ -45,7 +45,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 {
                     id = id ?? Guid.Parse(Request["id"]);
                     imgSize = imagesize ?? (Request["imageSize"] != null ? Convert.ToDouble(Request["imageSize"]) : 64);
-                    user = _userDetails.FindUserByUserId((Guid)id);
+                    user = _userManagement.FindUserByUserId((Guid)id);
                 }
                 else
                     return GetDefaultAvatar();
@@ -84,7 +84,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             try
             {
 
-                User user = _userDetails.FindUserByUserId(Guid.Parse(Request["id"].ToString()));
+                User user = _userManagement.FindUserByUserId(Guid.Parse(Request["id"].ToString()));
                 if ((HttpContext.User as ServerPrincipal).UserId != user.UserId && !new GlobalAppSettings().IsAdmin((HttpContext.User as ServerPrincipal).UserId))
                 {
                     throw new UnauthorizedAccessException("Only an administrator can delete another user's picture.");
@@ -131,15 +131,15 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             try
             {
-                var userDetails = _userDetails.FindUserByUserId((HttpContext.User as ServerPrincipal).UserId);
+                var userDetails = _userManagement.FindUserByUserId((HttpContext.User as ServerPrincipal).UserId);
                 var notificationSettings = _userManagementModel.GetUserNotificationSettings((HttpContext.User as ServerPrincipal).UserId);
                 ViewBag.EditProfile = HttpContext.Request.Url.ToString().ToLower().IndexOf("/profile/edit");
                 ViewBag.EditNotification = HttpContext.Request.Url.ToString().ToLower().IndexOf("/profile/notification-settings");
-                ViewBag.IsAdUser = _userDetails.IsAzureADUser((HttpContext.User as ServerPrincipal).UserId);
+                ViewBag.IsAdUser = _userManagement.IsAzureADUser((HttpContext.User as ServerPrincipal).UserId);
                 ViewBag.UserDetail = userDetails;
                 ViewBag.ProfileDetail = _javascriptserializer.Serialize(userDetails);
-                ViewBag.LoggedUser = _userDetails.GetUserName((HttpContext.User as ServerPrincipal).UserId);
-                UserPreference userPreferenceDetails = _userDetails.GetUserPreferenceLanguageSettings((System.Web.HttpContext.Current.User as ServerPrincipal).UserId);
+                ViewBag.LoggedUser = _userManagement.GetUserName((HttpContext.User as ServerPrincipal).UserId);
+                UserPreference userPreferenceDetails = _userManagement.GetUserPreferenceLanguageSettings((System.Web.HttpContext.Current.User as ServerPrincipal).UserId);
                 ConcurrentDictionary<string, LanguageTag> languageList = i18n.LanguageHelpers.GetAppLanguages();
                 List<KeyValuePair<string, LanguageTag>> userPreferenceLanguageDetail = userPreferenceDetails != null ? languageList.Where(a => string.Equals(a.Value.ToString(), userPreferenceDetails.LanguageSettings.Language.ToString(), StringComparison.CurrentCultureIgnoreCase)).ToList()
                                                                                       : new List<KeyValuePair<string, LanguageTag>>();
@@ -166,36 +166,34 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             try
             {
-                Guid userId = _userDetails.GetUserId(email);
+                Guid userId = _userManagement.GetUserId(email);
                 string timezone = GlobalAppSettings.GetFormattedTimeZone(DateTime.UtcNow, userId);
-                string path1 = UserModel.DefaultAvatarTransfer(path, email);
+                string picture = UserModel.DefaultAvatarTransfer(path, email);
                 return Json(new
                 {
-                    picture = path1,
+                    picture = picture,
                     timezone = timezone
                 });
             }
             catch (Exception ex)
             {
                 LogExtension.LogError(string.Empty, "Error in getting user detail.", ex, MethodBase.GetCurrentMethod(), "");
-                string path1 = string.Empty;
-                string timezone = string.Empty;
-                return Json(new { picture = path1, timezone = timezone });
+                return Json(new { picture = string.Empty, timezone = string.Empty });
             }
 
         }
 
         public JsonResult UpdatePassword()
         {
-            UserManagement userDetails = new();
+            UserManagement userManagement = new();
 
             try
             {
                 var returnUrl = !string.IsNullOrWhiteSpace(HttpContext.Request["returnurl"]) ? new Uri(HttpContext.Request["returnurl"]).ToString() != new Uri(Request.Url.AbsoluteUri).GetLeftPart(UriPartial.Authority) ? new Uri(HttpContext.Request["returnurl"]).ToString() : string.Empty : string.Empty;
-                User user = userDetails.GetUserByUserId((HttpContext.User as ServerPrincipal).UserId);
+                User user = userManagement.GetUserByUserId((HttpContext.User as ServerPrincipal).UserId);
                 var oldPassword = HttpContext.Request["oldPassword"];
                 var newPassword = HttpContext.Request["newPassword"];
-                if (PasswordHash.ValidatePassword(oldPassword, userDetails.GetUserPassword((HttpContext.User as ServerPrincipal).UserId)))
+                if (PasswordHash.ValidatePassword(oldPassword, userManagement.GetUserPassword((HttpContext.User as ServerPrincipal).UserId)))
                 {
                     var Ipaddress = Request.UserHostAddress;
                     newPassword = Convert.ToBase64String(Cryptography.Encryption("\"" + newPassword + "\""));
@@ -258,7 +256,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 {
                     throw new UnauthorizedAccessException("Only an administrator can update another user's picture.");
                 }
-                User user = _userDetails.GetUserByUserId(selection.UserId);
+                User user = _userManagement.GetUserByUserId(selection.UserId);
                 string currentTimeZone = GlobalAppSettings.GetFormattedTimeZone(modifiedDate, selection.UserId);
                 string profilePictureFileName = UserModel.UpdateUserAvatarDetails(selection, modifiedDate);
                 if ((HttpContext.User as ServerPrincipal).UserId == selection.UserId)
@@ -274,9 +272,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             catch (Exception ex)
             {
                 LogExtension.LogError(string.Empty, "Error in updating profile picture.", ex, MethodBase.GetCurrentMethod(), "");
-                string currentTimeZone = string.Empty;
-                string profilePictureFileName = string.Empty;
-                return Json(new { picture = profilePictureFileName, timezone = currentTimeZone });
+                return Json(new { picture = string.Empty, timezone = string.Empty });
             }
         }
 
@@ -288,7 +284,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                 var returnUrlHost = HttpContext.Request["returnurl"] != null ? new Uri(HttpContext.Request["returnurl"]).DnsSafeHost : new Uri(Request.Url.AbsoluteUri).DnsSafeHost;
                 var accessToken = string.Empty;
                 User userDetail = new() { Email = (HttpContext.User as ServerPrincipal).UserEmail, FirstName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]), LastName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]), Contact = HttpContext.Request["mobile"], DisplayName = CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["firstname"]) + " " + CultureInfo.CurrentCulture.TextInfo.ToTitleCase(HttpContext.Request["lastname"]) };
-                User previousValue = _userDetails.FindUserByEmail(userDetail.Email);
+                User previousValue = _userManagement.FindUserByEmail(userDetail.Email);
                 Dictionary<string, string> detail = new() { { "userId", previousValue.UserId.ToString() }, { "firstName", previousValue.FirstName == CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["firstname"]) ? null : CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["firstname"]) }, { "lastName", previousValue.LastName == CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["lastname"]) ? null : CultureInfo.CurrentCulture.TextInfo.ToTitleCase(Request["lastname"]) }, { "mobile", previousValue.Contact == Request["mobile"] ? null : Request["mobile"] }, { "email", previousValue.Email }, { "previousFirstName", previousValue.FirstName }, { "previousMobile", previousValue.Contact }, { "previousLastName", previousValue.LastName } };
                 DateTime modifiedDate = DateTime.UtcNow;
                 var columns = new List<UpdateColumn>
@@ -299,7 +295,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
                     new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.DisplayName, Value = userDetail.DisplayName },
                     new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.ModifiedDate, Value = modifiedDate }
                 };
-                var updateUserDetails = _userDetails.UpdateUserProfileDetails(columns, previousValue.UserId);
+                var updateUserDetails = _userManagement.UpdateUserProfileDetails(columns, previousValue.UserId);
                 if (!updateUserDetails)
                 {
                     return Json(new { Data = new { success = false, status = "error", message = "User profile update failed." } });
@@ -341,26 +337,25 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
             {
                 string returnUrl = HttpContext.Request["returnurl"] != null ? new Uri(HttpContext.Request["returnurl"]).ToString() != new Uri(Request.Url.AbsoluteUri).GetLeftPart(UriPartial.Authority) ? new Uri(HttpContext.Request["returnurl"]).ToString() : string.Empty : string.Empty;
                 string returnUrlHost = HttpContext.Request["returnurl"] is null ? new Uri(HttpContext.Request.Url.AbsoluteUri).DnsSafeHost : new Uri(HttpContext.Request["returnurl"]).DnsSafeHost;
-                var LanguageSettings = HttpContext.Request["languageSettings"].ToLower();
-                string xmlLanguageSetting = LanguageSettingSerializer.LanguageSettingsXmlSerializer(new LanguageSettings { Language = LanguageSettings, ModifiedDate = DateTime.UtcNow });
+                var language = HttpContext.Request["languageSettings"].ToLower();
+                string xmlLanguageSetting = LanguageSettingSerializer.LanguageSettingsXmlSerializer(new LanguageSettings { Language = language, ModifiedDate = DateTime.UtcNow });
                 var columnsLanguageSetting = new List<UpdateColumn>
                 {
                     new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_UserPreference.Language, Value = xmlLanguageSetting}
                     , new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_UserPreference.ModifiedDate, Value = DateTime.UtcNow },
                 };
-                User user = _userDetails.GetUserDetail_ByEmail((HttpContext.User as ServerPrincipal).UserEmail);
-                bool updateUserPreference = _userDetails.AddOrUpdateUserPreferenceDetails(columnsLanguageSetting, (HttpContext.User as ServerPrincipal).UserId);
+                User user = _userManagement.GetUserDetail_ByEmail((HttpContext.User as ServerPrincipal).UserEmail);
+                bool updateUserPreference = _userManagement.AddOrUpdateUserPreferenceDetails(columnsLanguageSetting, (HttpContext.User as ServerPrincipal).UserId);
                 if (!updateUserPreference)
                 {
                     return Json(new { Data = new { success = false, status = "error", message = "Account preference update failed." } });
                 }
-                UserPreference userPreferenceDetail = _userDetails.GetUserPreferenceLanguageSettings((System.Web.HttpContext.Current.User as ServerPrincipal).UserId);
+                UserPreference userPreferenceDetail = _userManagement.GetUserPreferenceLanguageSettings((System.Web.HttpContext.Current.User as ServerPrincipal).UserId);
                 HttpContext.Response.Cookies.Add(new HttpCookie("i18n.userlangtag") { Value = userPreferenceDetail.LanguageSettings.Language, HttpOnly = true, Expires = DateTime.UtcNow.AddYears(1) });
                 HttpContext.Response.Cookies.Add(new HttpCookie("i18n.userpreferencetag") { Value = "true", HttpOnly = true, Expires = DateTime.UtcNow.AddYears(1) });
                 if (updateUserPreference && !string.IsNullOrEmpty(returnUrl) && IsAllowedReturnUrl(returnUrl))
                 {
-                    string accessPreferenceToken = string.Empty;
-                    accessPreferenceToken = _userProfile.GenerateUserPreferenceToken(user, userPreferenceDetail);
+                    string accessPreferenceToken = _userProfile.GenerateUserPreferenceToken(user, userPreferenceDetail);
                     var data = new
                     {
                         success = true,
@@ -395,7 +390,7 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         {
             try
             {
-                Guid userID = _userDetails.GetUserId((HttpContext.User as ServerPrincipal).UserEmail);
+                Guid userID = _userManagement.GetUserId((HttpContext.User as ServerPrincipal).UserEmail);
                 string appdata = Path.Combine(new string[]
                 {
                  $"{Syncfusion.Server.Base.GlobalAppSettings.GetAppDataFolderPath()}Temporary_Files\\userdata\\{userID}"
@@ -464,9 +459,9 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
         public ActionResult DeleteUserData()
         {
             Guid userId = (HttpContext.User as ServerPrincipal).UserId;
-            if (_userDetails.UpdateUserProfileDetails(new List<UpdateColumn> { new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.IsCloseRequest, Value = true }, new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.CloseRequestDate, Value = DateTime.UtcNow } }, userId))
+            if (_userManagement.UpdateUserProfileDetails(new List<UpdateColumn> { new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.IsCloseRequest, Value = true }, new UpdateColumn { ColumnName = GlobalAppSettings.DBColumns.DB_User.CloseRequestDate, Value = DateTime.UtcNow } }, userId))
             {
-                _userManagementModel.NotifyUserAccountCloseRequested(_userDetails.FindUserByUserId(userId));
+                _userManagementModel.NotifyUserAccountCloseRequested(_userManagement.FindUserByUserId(userId));
             }
             return RedirectToAction("UserAccountClosed");
         }

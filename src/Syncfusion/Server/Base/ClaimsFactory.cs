@@ -8,7 +8,7 @@ namespace Syncfusion.Server.Base
     {
         /// <summary>The identity the OAuth authorization server ("Bearer") signs in: the user's id, email, names,
         /// avatar and persistence, plus the other claims of the given identity.</summary>
-        public ClaimsIdentity CreateIdentityAsync(ClaimsIdentity identity, User user, UserClaimsDetail details)
+        public ClaimsIdentity CreateIdentity(ClaimsIdentity identity, User user, UserClaimsDetail details)
         {
             var result = new ClaimsIdentity("Bearer");
             void Add(string type, string value)

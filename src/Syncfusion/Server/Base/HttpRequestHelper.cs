@@ -50,11 +50,11 @@ namespace Syncfusion.Server.Base
         /// <summary>OAuth 2 token request with a form body; the token's Access_token is null when refused.</summary>
         internal static Token RequestToken(string tokenUrl, IDictionary<string, string> form)
         {
-            var body = string.Join("&", form.Select(p => Uri(p.Key) + "=" + Uri(p.Value)));
+            var body = string.Join("&", form.Select(p => Escape(p.Key) + "=" + Escape(p.Value)));
             var status = Send(tokenUrl, "POST", null, "application/x-www-form-urlencoded", body, out var text);
             return status == HttpStatusCode.OK ? JsonConvert.DeserializeObject<Token>(text) ?? new Token() : new Token();
         }
 
-        private static string Uri(string value) => System.Uri.EscapeDataString(value ?? string.Empty);
+        private static string Escape(string value) => System.Uri.EscapeDataString(value ?? string.Empty);
     }
 }

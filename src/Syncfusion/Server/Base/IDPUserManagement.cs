@@ -81,7 +81,7 @@ namespace Syncfusion.Server.Base
         }
 
         /// <summary>Whether the user (by email, or by id when given) is an active member of the tenant information (OAuth client) tenantId.</summary>
-        public bool IsUserHasTenantAcess(Guid tenantId, string email, Guid? userId = null)
+        public bool IsUserHasTenantAccess(Guid tenantId, string email, Guid? userId = null)
         {
             var query = userId.HasValue
                 ? new SqlQuery("SELECT 1 FROM IdP_TenantUser tu JOIN IdP_User u ON u.Id = tu.UserId WHERE tu.TenantInfoId = @p0 AND tu.IsActive = @p1 AND u.IsDeleted = @p2 AND u.Id = @p3", tenantId, true, false, userId.Value)
