@@ -185,15 +185,13 @@ namespace Syncfusion.Server.IdentityProvider.Controllers
 
         public JsonResult UpdatePassword()
         {
-            UserManagement userManagement = new();
-
             try
             {
                 var returnUrl = !string.IsNullOrWhiteSpace(HttpContext.Request["returnurl"]) ? new Uri(HttpContext.Request["returnurl"]).ToString() != new Uri(Request.Url.AbsoluteUri).GetLeftPart(UriPartial.Authority) ? new Uri(HttpContext.Request["returnurl"]).ToString() : string.Empty : string.Empty;
-                User user = userManagement.GetUserByUserId((HttpContext.User as ServerPrincipal).UserId);
+                User user = _userManagement.GetUserByUserId((HttpContext.User as ServerPrincipal).UserId);
                 var oldPassword = HttpContext.Request["oldPassword"];
                 var newPassword = HttpContext.Request["newPassword"];
-                if (PasswordHash.ValidatePassword(oldPassword, userManagement.GetUserPassword((HttpContext.User as ServerPrincipal).UserId)))
+                if (PasswordHash.ValidatePassword(oldPassword, _userManagement.GetUserPassword((HttpContext.User as ServerPrincipal).UserId)))
                 {
                     var Ipaddress = Request.UserHostAddress;
                     newPassword = Convert.ToBase64String(Cryptography.Encryption("\"" + newPassword + "\""));
